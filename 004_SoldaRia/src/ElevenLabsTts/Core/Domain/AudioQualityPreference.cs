@@ -1,0 +1,8 @@
+namespace ElevenLabsTts.Core.Domain;
+
+public enum AudioQualityPreference
+{
+    BestCompressed,
+    BestAvailable,
+    Compatible
+}

@@ -1,0 +1,3 @@
+namespace ElevenLabsTts.Core.Domain;
+
+public sealed record DialogueInput(string Text, string VoiceId);

@@ -1,0 +1,5 @@
+namespace ElevenLabsTts.Core.Domain;
+
+public sealed record PronunciationDictionaryLocator(
+    string DictionaryId,
+    string VersionId);

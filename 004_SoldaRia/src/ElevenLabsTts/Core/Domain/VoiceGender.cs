@@ -1,0 +1,8 @@
+namespace ElevenLabsTts.Core.Domain;
+
+public enum VoiceGender
+{
+    Male,
+    Female,
+    Unknown
+}

@@ -1,0 +1,12 @@
+using Whisper.net;
+using Whisper.net.Ggml;
+
+namespace SoldaRia.Services;
+
+public enum WhisperAccelerationMode
+{
+    Auto,
+    Cpu,
+    Cuda,
+    Vulkan
+}
