@@ -19,6 +19,17 @@ namespace SoldaRia
         public CommandLineArgs CommandLineArgs { get; private set; } = new CommandLineArgs();
 
         /// <summary>
+        /// Process id that attaches to the console of the parent process (the shell that started the application).
+        /// </summary>
+        private const int AttachParentProcess = -1;
+
+        /// <summary>
+        /// Attaches the process to a console, so that help and headless output reach the starting shell.
+        /// </summary>
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool AttachConsole(int processId);
+
+        /// <summary>
         /// Called when the application is starting up.
         /// </summary>
         protected override void OnStartup(StartupEventArgs e)
@@ -48,6 +59,7 @@ namespace SoldaRia
                 // Do not run the main window; print help and shutdown
                 base.OnStartup(e);
                 var help = CommandLineParser.GetHelpText();
+                AttachConsole(AttachParentProcess);
                 try { Console.WriteLine(help); } catch { }
                 try { System.Windows.MessageBox.Show(help, UiText.Get("AppHelpTitle", "SoldaRia - Command Line Help"), MessageBoxButton.OK, MessageBoxImage.Information); } catch { }
                 base.Shutdown();
@@ -59,6 +71,7 @@ namespace SoldaRia
             {
                 base.OnStartup(e);
 
+                AttachConsole(AttachParentProcess);
                 RunGrpcServerHeadless();
                 return;
             }

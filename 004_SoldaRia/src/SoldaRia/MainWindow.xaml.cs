@@ -103,6 +103,7 @@ namespace SoldaRia
             var speechService = new SpeechToTextService(null);
             speechService.SetModelType(ResolveDefaultSpeechModel());
             _viewModel = new MainWindowViewModel(stateService, speechService);
+            _viewModel.SetMaxSubtitleWidthOverride(commandLineArgs.MaxSubtitleWidth);
             _trayIconManager = new TrayIconManager();
 
             InitializeGrpcServer();
@@ -123,6 +124,7 @@ namespace SoldaRia
         private void InitializeWindow()
         {
             DataContext = _viewModel;
+            SpeechToTextControl.ViewModel = _viewModel;
 
             InitializeTrayIcon();
             WireEventHandlers();

@@ -259,10 +259,10 @@ public static class CommandLineParser
     {
         return country.ToLowerInvariant() switch
         {
-            "american" or "america" or "us" or "usa" => "American",
-            "british" or "britain" or "uk" or "gb" => "British",
-            "european" or "eu" or "europe" => "European",
-            _ => "American" // Default
+            "american" or "america" or "us" or "usa" => "United States",
+            "british" or "britain" or "uk" or "gb" => "United Kingdom",
+            "european" or "eu" or "europe" => "Spain",
+            _ => "United States" // Default
         };
     }
     
