@@ -1,0 +1,115 @@
+// Stand-in for the video editor's scripting API: module commands and the host's domain manager.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace CalsaVel.Lordedor
+{
+    /// <summary>
+    /// A module the host loads: it is given the host, then asked for its commands.
+    /// </summary>
+    public interface ICustomCommandModule
+    {
+        void InitializeModule(Lordedor lordedor);
+
+        ICollection GetCustomCommands();
+    }
+
+    public enum CommandCategory
+    {
+        File,
+        Edit,
+        View,
+        Insert,
+        Tools,
+        Options,
+        Help
+    }
+
+    /// <summary>
+    /// A command a module offers; the host raises Invoked when it is chosen.
+    /// </summary>
+    public class CustomCommand
+    {
+        public CustomCommand(CommandCategory category, string name)
+        {
+            Category = category;
+            Name = name;
+            DisplayName = name;
+        }
+
+        public CommandCategory Category { get; }
+
+        public string Name { get; }
+
+        public string DisplayName { get; set; }
+
+        public bool CanAddToToolbar { get; set; } = true;
+
+        public bool CanAddToMenu { get; set; } = true;
+
+        public bool CanAddToKeybindings { get; set; } = true;
+
+        public bool Checked { get; set; }
+
+        public event EventHandler Invoked;
+
+        public event EventHandler MenuPopup;
+
+        public void Invoke()
+        {
+            Invoked?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void ShowMenu()
+        {
+            MenuPopup?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>
+    /// Where modules reach the running host and its commands.
+    /// </summary>
+    public static class DomainManager
+    {
+        public static class LordedorDomainManager
+        {
+            private static Lordedor _lordedor;
+            private static readonly Dictionary<string, CustomCommand> _commands = new Dictionary<string, CustomCommand>();
+
+            public static Lordedor GetLordedor()
+            {
+                return _lordedor;
+            }
+
+            internal static void SetLordedor(Lordedor lordedor)
+            {
+                _lordedor = lordedor;
+            }
+
+            /// <summary>
+            /// Makes a module's commands reachable by name.
+            /// </summary>
+            public static void RegisterCommands(IEnumerable commands)
+            {
+                foreach (CustomCommand command in commands)
+                {
+                    _commands[command.Name] = command;
+                }
+            }
+
+            /// <summary>
+            /// Invokes the command of that name; false when no module offers it.
+            /// </summary>
+            public static bool InvokeCustomCmdByName(string name)
+            {
+                if (!_commands.TryGetValue(name, out CustomCommand command))
+                {
+                    return false;
+                }
+                command.Invoke();
+                return true;
+            }
+        }
+    }
+}
