@@ -398,7 +398,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
 
           var item = new ScriptEvent.ScriptEventItem()
           {
-            AnalyzationState = (list != null && list.Count > 0) ? ScriptEvent.Analyzation.Analyzed : ScriptEvent.Analyzation.Offline,
+            AnalyzationState = (list != null && list.Count > 0) ? ScriptEvent.Analyzation.IsAnalyzed : ScriptEvent.Analyzation.NotAnalyzed,
             IsFullAnalyzed = fullEvent,
             End = full_analyzed ? TimeCode.FromTimecode(ev.Length) : TimeCode.FromTimecode(take.Length),
             EventID=ev.EventID,
@@ -406,7 +406,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
             Start = new TimeCode(),
             TrackIndex = ev.Index,
             WordList = list,
-            CurrentEventType = full_analyzed ? ScriptEvent.EventType.FullEvent : ScriptEvent.EventType.QuickEvent,
+            CurrentEventType = full_analyzed ? ScriptEvent.EventType.TrackEvent : ScriptEvent.EventType.Media,
             SortableStart = ev.Start.Nanos,
             isOpen = true
           };

@@ -1506,7 +1506,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
 
                                 switch (markerType)
                                 {
-                                    case "[_NO_AUDIO_]":
+                                    case "[_NO_SPEECH_]":
                                         _logger.Warn($"Server found no audio content to process: {markerMessage}");
                                         _notificationService.LogWarning(
                                             "No audio content found in file",

@@ -29,7 +29,7 @@ using CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers.Services;
 using CalsaVel.Lordedor.Ai.TextBasedEditing.Core;
 using Color = System.Windows.Media.Color;
 using System.Windows.Forms;
-using ScriptEvent;
+using static CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers.ScriptEvent;
 using FontFamily = System.Windows.Media.FontFamily;
 using RichTextBox = System.Windows.Forms.RichTextBox;
 using UserControl = System.Windows.Controls.UserControl;
@@ -163,7 +163,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
                 TrackEvent trackEvent = SpeechEvent.GetTrackEventByID(subtitleEvent.EventID);
                 if (trackEvent == null)
                 {
-                    return;
+                    continue;
                 }
 
                 TimeCode videoOffset = TimeCode.FromTimecode(trackEvent.ActiveTake.Offset);

@@ -1,0 +1,13 @@
+/*
+ * State of the connection to SoldaRia's speech recognition service.
+ */
+namespace STTClient.Model
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Reconnecting
+    }
+}
