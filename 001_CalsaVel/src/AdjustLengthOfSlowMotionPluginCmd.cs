@@ -42,7 +42,7 @@ public class AdjustLengthOfSlowMotionPluginCmd {
 
         // When the event itself carries a match, it takes precedence over a match on the media.
         var trackEffects = selectedEvent.Effects.Count > 0 ? selectedEvent.Effects.Where(x => x.PlugIn.UniqueID.Equals(fxId, StringComparison.CurrentCulture)).ToList() : null;
-        if(trackEffects != null) {
+        if(trackEffects?.Count > 0) {
             timeWarpFx = trackEffects.Count > 0 ? trackEffects[0] : null;
         }
 
