@@ -116,6 +116,11 @@ namespace CalsaVel.Lordedor
             return ToPositionString(RulerFormat.Time);
         }
 
+        public string ToString(RulerFormat format)
+        {
+            return ToPositionString(format);
+        }
+
         public int CompareTo(Timecode other)
         {
             return other is null ? 1 : Nanos.CompareTo(other.Nanos);

@@ -140,6 +140,14 @@ namespace CalsaVel.Lordedor
 
         public Track Track { get; internal set; }
 
+        /// <summary>
+        /// The position in the track's event list, or -1 when not added.
+        /// </summary>
+        public int Index
+        {
+            get { return Track?.Events.IndexOf(this) ?? -1; }
+        }
+
         public abstract MediaType MediaType { get; }
 
         public Timecode Start
