@@ -19,7 +19,7 @@ public class RealTextToSpeechGrpcClient : IDisposable
 {
 	private readonly ILogger<RealTextToSpeechGrpcClient> _logger;
 	private GrpcChannel? _channel;
-	private TextToSpeech.TextToSpeechClient? _client;
+	private TTS.TextToSpeech.TextToSpeechClient? _client;
 	private bool _disposed;
 	private bool _triedFallback;
 
@@ -114,7 +114,7 @@ public class RealTextToSpeechGrpcClient : IDisposable
 		try { _channel?.Dispose(); } catch { }
 		var handler = new HttpClientHandler();
 		_channel = GrpcChannel.ForAddress(address, new GrpcChannelOptions { HttpHandler = handler });
-		_client = new TextToSpeech.TextToSpeechClient(_channel);
+		_client = new TTS.TextToSpeech.TextToSpeechClient(_channel);
 		_logger.LogInformation("Created gRPC channel for {Address}", address);
 	}
 }
