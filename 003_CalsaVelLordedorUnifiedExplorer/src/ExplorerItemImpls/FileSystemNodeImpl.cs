@@ -380,7 +380,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.ExplorerItemImpls
         /// <summary>
         /// Convenience overload that wraps the file system's RootNode.
         /// </summary>
-        public FileSystemRoot(FileIconsLoader iconLoader, FileSystem fileSystem) : this(iconLoader, fileSystem.RootNode)
+        public FileSystemRoot(FileIconsLoader iconLoader, MediaSoftware.FileExplorer.FileSystem fileSystem) : this(iconLoader, fileSystem.RootNode)
         { }
 
         public FileSystemRoot(FileIconsLoader iconLoader, CalsaVel.MediaSoftware.FileExplorer.FileSystemNode rootNode)

@@ -31,5 +31,18 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
                 _isDirty = false;
             }
         }
+
+        /// <summary>
+        /// The chosen media type's item is the one checked.
+        /// </summary>
+        private void MediaType_Click(object sender, RoutedEventArgs e)
+        {
+            var clicked = (MenuItem)sender;
+            Filter.MediaType = (CalsaVel.Lordedor.Storyblocks.Request.AudioContentType)clicked.Tag;
+            foreach (var item in ((ItemsControl)clicked.Parent).Items.OfType<MenuItem>())
+            {
+                item.IsChecked = item == clicked;
+            }
+        }
     }
 }

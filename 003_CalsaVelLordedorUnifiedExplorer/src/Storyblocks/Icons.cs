@@ -57,6 +57,9 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
             _xamlIcons.Add(IconType.AudioItem, ExplorerUserControl.Windows.Explorer.Resources["ic_audio_type"] as DataTemplate);
 		}
 
+        public static System.Windows.Media.ImageSource StoryblocksGreenDark => new System.Windows.Media.Imaging.BitmapImage(
+            new System.Uri("pack://application:,,,/CalsaVel.Lordedor.UnifiedExplorer;component/Images/storyblocks_green_dark.png"));
+
         public static Icon Request(IconType type, string thumbnailUrl = null)
         {
             // Both tables are ensured before the lookup, so callers need no separate setup call;

@@ -59,6 +59,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
         public GenericCommand DownloadCommand { get; }
         public GenericCommand PlayPreviewCommand { get; }
         public List<IDownloadInfo> DownloadInfos => _storyblocksItem?.DownloadInfos;
+        public long? MediaId => _storyblocksItem?.ID;
 
         /// <summary>
         /// async void runs detached from the command, so failures are caught and written to the

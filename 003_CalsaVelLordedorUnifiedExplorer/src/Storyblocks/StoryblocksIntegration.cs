@@ -19,7 +19,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.IO.Packaging;
 using CalsaVel.Lordedor.LordedorControls;
 
@@ -313,6 +312,17 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
                 FilterChanged?.Invoke();
                 // Cleared so that closing the menu again without changes fires nothing.
                 _isDirty = false;
+            }
+        }
+
+        /// <summary>
+        /// An entry of the usage-rights list sets its value as the filter's.
+        /// </summary>
+        private void UsageRights_Click(object sender, RoutedEventArgs e)
+        {
+            if ((e.OriginalSource as FrameworkElement)?.DataContext is UsageRights usageRights)
+            {
+                Filter.UsageRights = usageRights;
             }
         }
 
