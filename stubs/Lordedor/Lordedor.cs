@@ -106,6 +106,11 @@ namespace CalsaVel.Lordedor
         public event EventHandler ToolbarChanged;
         public event EventHandler<RenderStatusEventArgs> RenderFinished;
 
+        /// <summary>
+        /// Raised with the view as sender when a module docks a view, so the program can show it.
+        /// </summary>
+        public event EventHandler DockViewLoaded;
+
         #region String table
 
         /// <summary>
@@ -262,6 +267,7 @@ namespace CalsaVel.Lordedor
         {
             view.AttachTo(this);
             _dockViews[view.DisplayName] = view;
+            DockViewLoaded?.Invoke(view, EventArgs.Empty);
         }
 
         public bool FindDockView(string name)
