@@ -19,7 +19,7 @@ namespace CalsaVel.Lordedor
 
         public Project Project { get; internal set; }
 
-        internal int RequestedIndex { get; }
+        internal int RequestedIndex { get; set; }
 
         /// <summary>
         /// The position in the project's track list, or -1 when not added.
@@ -115,6 +115,16 @@ namespace CalsaVel.Lordedor
         {
             this[index].Track = null;
             base.RemoveItem(index);
+            _track.Project?.Lordedor.RaiseTrackEventCountChanged();
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (TrackEvent trackEvent in this)
+            {
+                trackEvent.Track = null;
+            }
+            base.ClearItems();
             _track.Project?.Lordedor.RaiseTrackEventCountChanged();
         }
     }
