@@ -53,7 +53,9 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
 
         /// <summary>
         /// Asked from the item's icon on first read; the icon may answer more than once, for
-        /// example with a default image and then a downloaded thumbnail.
+        /// example with a default image and then a downloaded thumbnail. An icon whose default
+        /// image can't be read (a packaged image the host application's resources lack) gives
+        /// none, and the item shows its XAML icon alone.
         /// </summary>
         public BitmapSource Icon
         {
@@ -62,6 +64,14 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
                 if (!_iconRequested && ItemIcon != null)
                 {
                     _iconRequested = true;
+                    try
+                    {
+                        ItemIcon.GetDefaultIconLarge();
+                    }
+                    catch (Exception)
+                    {
+                        return null;
+                    }
                     ItemIcon.LoadIconLarge(bitmap => _dispatcher.InvokeAsync(() =>
                     {
                         _icon = bitmap;

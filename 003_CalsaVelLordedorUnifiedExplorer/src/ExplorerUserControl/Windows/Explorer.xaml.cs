@@ -63,8 +63,19 @@ namespace ExplorerUserControl.Windows
             }
         }
 
+        private ContextMenuEventArgs _menuOpening;
+
+        /// <summary>
+        /// The event bubbles on through the enclosing tree items; only the innermost, the one
+        /// clicked, binds the menu.
+        /// </summary>
         private void Item_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
+            if (_menuOpening == e)
+            {
+                return;
+            }
+            _menuOpening = e;
             if (((FrameworkElement)sender).DataContext is ExplorerItem item && item.Menu is IExplorerItemMenu menu)
             {
                 menu.SetupMenu(item);
