@@ -98,6 +98,7 @@ public class ApplicationStateService
         config.ProcessStatusText = string.Empty;
         config.ResultEnabled = false;
         config.SaveButtonEnabled = false;
+        config.AddWaveMarkerEnabled = false;
         config.ShowResultViewer = false;
         config.StartButtonEnabled = false;
         config.ShowStartButton = true;
