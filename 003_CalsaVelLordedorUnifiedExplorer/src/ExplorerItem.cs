@@ -48,6 +48,10 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
         public FrameworkElement ContentFooter => (Impl as IContentFooterProvider)?.ContentFooter;
         public ContextMenu Menu => Impl.Menu;
         public DataTemplate Buttons => Impl.Buttons;
+        /// <summary>
+        /// What the buttons bind to: the impl, or nothing when it has no buttons.
+        /// </summary>
+        public object ButtonsContext => Buttons != null ? Impl : null;
         public IExplorerItemIcon ItemIcon => Impl.ItemIcon;
         public DataTemplate XamlIcon => ItemIcon?.GetXamlIcon();
 
