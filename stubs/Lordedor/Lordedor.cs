@@ -75,6 +75,14 @@ namespace CalsaVel.Lordedor
             get { return true; }
         }
 
+        /// <summary>
+        /// The edition this host runs as: the full one.
+        /// </summary>
+        public AppGrade AppGrade
+        {
+            get { return AppGrade.Pro; }
+        }
+
         public Project Project
         {
             get { return Project.ActiveProject; }
@@ -318,6 +326,15 @@ namespace CalsaVel.Lordedor
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// The editions the host ships as; VMSPE lacks hourly and real-time backups.
+    /// </summary>
+    public enum AppGrade
+    {
+        Pro,
+        VMSPE
     }
 
     /// <summary>

@@ -13,6 +13,14 @@ namespace CalsaVel.Lordedor
         Failed
     }
 
+    /// <summary>
+    /// Marks a template whose audio stream count varies.
+    /// </summary>
+    public enum AudioStreamCount
+    {
+        Various = -1
+    }
+
     public enum VideoFieldOrder
     {
         ProgressiveScan,
