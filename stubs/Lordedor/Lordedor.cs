@@ -43,6 +43,7 @@ namespace CalsaVel.Lordedor
             _preferences.SetDefault(TPreferenceIntType.CriticalBackupMaxBackups, 10);
             _preferences.SetDefault(TPreferenceIntType.RealTimeBackupMaxBackups, 10);
             _preferences.SetDefault(TPreferenceIntType.PRF_INT_RENDER_SCAN_TIMEOUT, 500);
+            _preferences.SetDefault(TPreferenceUnsignedIntType.PRF_UINT_DELETE_MODE, 0x832A);
             _preferences.SetDefault(TPreferenceStringType.AutoSaveDirectory, autoSaveDirectory + Path.DirectorySeparatorChar);
             _preferences.SetDefault(TPreferenceStringType.InternalAppPathDirectory, autoSaveDirectory);
             _preferences.SetDefault(TPreferenceStringType.SettingsProductDirectory, settingsDirectory);

@@ -310,7 +310,14 @@ namespace CalsaVel.Lordedor
 
         public string Name
         {
-            get { return Media == null ? string.Empty : Path.GetFileNameWithoutExtension(Media.FilePath ?? Media.KeyString); }
+            get
+            {
+                if (Media == null)
+                {
+                    return string.Empty;
+                }
+                return Media.Generator != null ? Media.Generator.PlugIn.Name : Path.GetFileNameWithoutExtension(Media.FilePath);
+            }
         }
 
         /// <summary>

@@ -184,7 +184,8 @@ namespace CalsaVel.Lordedor
 
     /// <summary>
     /// Renders a project's audio: every unmuted event on the unmuted audio tracks, mixed over
-    /// the range at the template's rate, channels and bit depth, into a WAV file.
+    /// the range (the loop region when the arguments use the selection) at the template's rate,
+    /// channels and bit depth, into a WAV file.
     /// </summary>
     internal static class AudioMixer
     {
@@ -196,16 +197,22 @@ namespace CalsaVel.Lordedor
                 project.Lordedor?.LogEvent("Render: only the WAV renderer writes files in this host.");
                 return RenderStatus.Failed;
             }
-            if (string.IsNullOrEmpty(args.OutputFile) || args.Length == null || args.Length.Nanos <= 0)
+            Timecode start = args.Start ?? new Timecode();
+            Timecode length = args.Length;
+            Transport transport = project.Lordedor?.Transport;
+            if (args.UseSelection && transport != null && transport.LoopRegionLength.Nanos > 0)
+            {
+                start = transport.LoopRegionStart;
+                length = transport.LoopRegionLength;
+            }
+            if (string.IsNullOrEmpty(args.OutputFile) || length == null || length.Nanos <= 0)
             {
                 return RenderStatus.Failed;
             }
-
             int sampleRate = (int)template.AudioSampleRate;
             int channelCount = template.AudioChannelCount;
-            Timecode start = args.Start ?? new Timecode();
             var mix = new float[channelCount][];
-            int frames = (int)(args.Length.Nanos * sampleRate / 10000000L);
+            int frames = (int)(length.Nanos * sampleRate / 10000000L);
             for (int c = 0; c < channelCount; c++)
             {
                 mix[c] = new float[frames];
@@ -220,7 +227,7 @@ namespace CalsaVel.Lordedor
                 foreach (TrackEvent trackEvent in track.Events)
                 {
                     Take take = trackEvent.ActiveTake;
-                    if (trackEvent.Mute || take?.Media == null || trackEvent.End <= start || trackEvent.Start >= start + args.Length)
+                    if (trackEvent.Mute || take?.Media == null || trackEvent.End <= start || trackEvent.Start >= start + length)
                     {
                         continue;
                     }
