@@ -51,6 +51,7 @@ public class TextToSpeechHolder : ICustomCommandModule
     {
         openTextToSpeechCmd.DisplayName = L.RZ("Title");
         openTextToSpeechCmd.Invoked += HandleInvoked;
+        openTextToSpeechCmd.MenuPopup += HandleMenuPopup;
         openTextToSpeechCmd.CanAddToToolbar = false;
         openTextToSpeechCmd.CanAddToMenu = false;
         openTextToSpeechCmd.CanAddToKeybindings = false;
@@ -148,7 +149,7 @@ public class TextToSpeechHolder : ICustomCommandModule
         // value is found.
         if (string.IsNullOrEmpty(_trayAppPath)) return false;
 
-        string appArgs = $"-m -tts -grpc -server localhost:{_port}";
+        string appArgs = $"-m -tts -grpc -port {_port}";
         return SoltaVelHelper.AcquireService(_trayAppPath, appArgs, _port, _lordedor);
     }
 

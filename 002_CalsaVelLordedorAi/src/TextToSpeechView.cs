@@ -21,7 +21,7 @@ namespace CalsaVel.Lordedor.Ai;
     public TextToSpeechView( Lordedor lordedor, bool ttsFound, int port )
     : base( TextToSpeechHolder._viewName )
     {
-      _lordedorInstance = lordedor;
+      _lordedorInstance = myLordedor = lordedor;
       try
       {
           // -- Create the text-to-speech control.
