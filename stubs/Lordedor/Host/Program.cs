@@ -14,7 +14,7 @@ namespace CalsaVel.Lordedor.Host
     /// Creates the host, loads every assembly beside the program (and those given) that uses the
     /// scripting API, initializes their ICustomCommandModule classes, raises AppInitialized,
     /// lists the commands and invokes the one named. A dock view the command loads is shown in a
-    /// window; without one the program ends.
+    /// window; the program ends when no view or dialog is left open.
     /// </summary>
     public static class Program
     {
@@ -49,14 +49,7 @@ namespace CalsaVel.Lordedor.Host
                 var form = new System.Windows.Forms.Form { Text = view.DisplayName, Width = Math.Max(view.Width, 400), Height = Math.Max(view.Height, 300) };
                 view.Dock = System.Windows.Forms.DockStyle.Fill;
                 form.Controls.Add(view);
-                form.FormClosed += (s, a) =>
-                {
-                    views.Remove(form);
-                    if (views.Count == 0)
-                    {
-                        application.Shutdown();
-                    }
-                };
+                form.FormClosed += (s, a) => views.Remove(form);
                 views.Add(form);
                 form.Show();
             };
@@ -85,15 +78,16 @@ namespace CalsaVel.Lordedor.Host
                     exitCode = 1;
                 }
 
-                // Work the command queued on the dispatcher runs first; the program ends when it
-                // loaded no view.
-                application.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>
+                // The program ends once no view and no window (a module's dialog) is open.
+                var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                timer.Tick += (s, a) =>
                 {
-                    if (views.Count == 0)
+                    if (views.Count == 0 && application.Windows.Count == 0)
                     {
                         application.Shutdown();
                     }
-                }));
+                };
+                timer.Start();
             };
             application.Run();
             return exitCode;
@@ -114,7 +108,7 @@ namespace CalsaVel.Lordedor.Host
                 {
                     assembly = Assembly.LoadFrom(path);
                 }
-                catch (BadImageFormatException)
+                catch (Exception ex) when (ex is BadImageFormatException || ex is FileLoadException)
                 {
                     continue;
                 }
