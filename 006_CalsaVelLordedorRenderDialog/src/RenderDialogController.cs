@@ -55,9 +55,9 @@ namespace CalsaVel.Lordedor.RenderDialog
 
         public Resolution ProjectResolution => new Resolution(_lordedor.Project.Video.Width, _lordedor.Project.Video.Height);
 
-        public bool? ShowDialog(Window owner = null)
+        public bool? ShowDialog()
         {
-            return new RenderDialogWindow(this) { Owner = owner }.ShowDialog();
+            return new RenderDialogWindow(this).ShowDialog();
         }
 
         /// <summary>
