@@ -33,7 +33,7 @@ namespace StoryblocksServer
 
         public Server(int port, string publicKey, string privateKey)
         {
-            BaseUrl = $"http://127.0.0.1:{port}";
+            BaseUrl = $"http://localhost:{port}";
             _listener.Prefixes.Add(BaseUrl + "/");
             _publicKey = publicKey;
             _privateKey = privateKey;
