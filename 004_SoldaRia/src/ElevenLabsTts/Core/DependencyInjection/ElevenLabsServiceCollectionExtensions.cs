@@ -16,6 +16,11 @@ public static class ElevenLabsServiceCollectionExtensions
     private const string HttpClientName = "ElevenLabsTts";
 
     /// <summary>
+    /// Environment variable that, when set to an absolute URI, replaces <see cref="ElevenLabsOptions.BaseUrl"/>.
+    /// </summary>
+    public const string BaseUrlEnvironmentVariable = "ELEVENLABS_BASE_URL";
+
+    /// <summary>
     /// Registers <see cref="ElevenLabsClient"/>, <see cref="VoiceCatalogService"/>, and configuration
     /// reading from the default <see cref="ElevenLabsOptions"/> binding.
     /// </summary>
@@ -57,6 +62,14 @@ public static class ElevenLabsServiceCollectionExtensions
 
     private static IServiceCollection AddElevenLabsTtsServices(IServiceCollection services)
     {
+        services.PostConfigure<ElevenLabsOptions>(options =>
+        {
+            if (Uri.TryCreate(Environment.GetEnvironmentVariable(BaseUrlEnvironmentVariable), UriKind.Absolute, out var baseUrl))
+            {
+                options.BaseUrl = baseUrl;
+            }
+        });
+
         services
             .AddHttpClient(HttpClientName, (serviceProvider, httpClient) =>
             {
