@@ -77,6 +77,14 @@ namespace CalsaVel.Lordedor
             private static Lordedor _lordedor;
             private static readonly Dictionary<string, CustomCommand> _commands = new Dictionary<string, CustomCommand>();
 
+            /// <summary>
+            /// The host's own commands that modules invoke by name.
+            /// </summary>
+            private static readonly Dictionary<string, Action<Lordedor>> _hostCommands = new Dictionary<string, Action<Lordedor>>
+            {
+                ["Edit.SwapProxy"] = lordedor => lordedor.Project.SwapProxyFiles()
+            };
+
             public static Lordedor GetLordedor()
             {
                 return _lordedor;
@@ -99,10 +107,15 @@ namespace CalsaVel.Lordedor
             }
 
             /// <summary>
-            /// Invokes the command of that name; false when no module offers it.
+            /// Invokes the host's or a module's command of that name; false when there is none.
             /// </summary>
             public static bool InvokeCustomCmdByName(string name)
             {
+                if (_hostCommands.TryGetValue(name, out Action<Lordedor> hostCommand) && _lordedor != null)
+                {
+                    hostCommand(_lordedor);
+                    return true;
+                }
                 if (!_commands.TryGetValue(name, out CustomCommand command))
                 {
                     return false;

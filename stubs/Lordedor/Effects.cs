@@ -11,7 +11,7 @@ namespace CalsaVel.Lordedor
     /// </summary>
     public class PlugInNode
     {
-        public const string TitlesAndTextID = "{Svfx:com.vegascreativesoftware:titlesandtext}";
+        internal const string TitlesAndTextID = "{Svfx:com.vegascreativesoftware:titlesandtext}";
 
         public PlugInNode(string name, string uniqueId)
         {

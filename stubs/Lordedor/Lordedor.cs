@@ -361,21 +361,14 @@ namespace CalsaVel.Lordedor
             }
         }
 
+        /// <summary>
+        /// This host has no player, so it never plays.
+        /// </summary>
         public bool IsPlaying { get; private set; }
 
         public Timecode LoopRegionStart { get; set; } = new Timecode();
 
         public Timecode LoopRegionLength { get; set; } = new Timecode();
-
-        public void Play()
-        {
-            IsPlaying = true;
-        }
-
-        public void Stop()
-        {
-            IsPlaying = false;
-        }
     }
 
     /// <summary>

@@ -12,8 +12,7 @@ namespace CalsaVel.Lordedor
     {
         Unknown,
         Video,
-        Audio,
-        Text
+        Audio
     }
 
     /// <summary>

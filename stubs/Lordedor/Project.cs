@@ -23,13 +23,21 @@ namespace CalsaVel.Lordedor
             Tracks = new Tracks(this);
             MediaPool = new MediaPool(this);
             VideoBus = new VideoBus();
-            Video = new ProjectVideoProperties();
+            Video = new ProjectVideoProperties(this);
             Audio = new ProjectAudioProperties();
         }
 
         public static Project ActiveProject { get; internal set; }
 
         internal Lordedor Lordedor { get; }
+
+        /// <summary>
+        /// The host while this is the open project; changes to other projects raise no events.
+        /// </summary>
+        internal Lordedor Host
+        {
+            get { return ActiveProject == this ? Lordedor : null; }
+        }
 
         public string FilePath { get; set; }
 
@@ -166,19 +174,54 @@ namespace CalsaVel.Lordedor
         }
     }
 
+    /// <summary>
+    /// The project's video settings; a change tells the host when the project is open.
+    /// </summary>
     public class ProjectVideoProperties
     {
-        public int Width { get; set; } = 1920;
+        private readonly Project _project;
+        private int _width = 1920;
+        private int _height = 1080;
+        private double _frameRate = 30.0;
+        private double _pixelAspectRatio = 1.0;
 
-        public int Height { get; set; } = 1080;
+        internal ProjectVideoProperties(Project project)
+        {
+            _project = project;
+        }
 
-        public double FrameRate { get; set; } = 30.0;
+        public int Width
+        {
+            get { return _width; }
+            set { _width = value; Changed(); }
+        }
 
-        public double PixelAspectRatio { get; set; } = 1.0;
+        public int Height
+        {
+            get { return _height; }
+            set { _height = value; Changed(); }
+        }
+
+        public double FrameRate
+        {
+            get { return _frameRate; }
+            set { _frameRate = value; Changed(); }
+        }
+
+        public double PixelAspectRatio
+        {
+            get { return _pixelAspectRatio; }
+            set { _pixelAspectRatio = value; Changed(); }
+        }
 
         public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.ProgressiveScan;
 
         public bool HasOutputRotation { get; set; }
+
+        private void Changed()
+        {
+            _project.Host?.RaiseProjectPropsChanged();
+        }
     }
 
     public class ProjectAudioProperties

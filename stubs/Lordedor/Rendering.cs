@@ -126,7 +126,7 @@ namespace CalsaVel.Lordedor
     {
         public static readonly Guid CLSID_SfWaveRenderClass = new Guid("8e2ef9e0-7f3c-4a8b-9d5e-3b6c2f1a0001");
         public static readonly Guid CLSID_CSfWICRenderFileClass = new Guid("8e2ef9e0-7f3c-4a8b-9d5e-3b6c2f1a0002");
-        public static readonly Guid CLSID_Mp4RenderClass = new Guid("8e2ef9e0-7f3c-4a8b-9d5e-3b6c2f1a0003");
+        internal static readonly Guid CLSID_Mp4RenderClass = new Guid("8e2ef9e0-7f3c-4a8b-9d5e-3b6c2f1a0003");
 
         public Renderer(Guid classId, string name, bool supportsVideo, bool supportsAudio)
         {

@@ -108,14 +108,14 @@ namespace CalsaVel.Lordedor
             }
             base.InsertItem(index, item);
             item.Track = _track;
-            _track.Project?.Lordedor.RaiseTrackEventCountChanged();
+            _track.Project?.Host?.RaiseTrackEventCountChanged();
         }
 
         protected override void RemoveItem(int index)
         {
             this[index].Track = null;
             base.RemoveItem(index);
-            _track.Project?.Lordedor.RaiseTrackEventCountChanged();
+            _track.Project?.Host?.RaiseTrackEventCountChanged();
         }
 
         protected override void ClearItems()
@@ -125,7 +125,7 @@ namespace CalsaVel.Lordedor
                 trackEvent.Track = null;
             }
             base.ClearItems();
-            _track.Project?.Lordedor.RaiseTrackEventCountChanged();
+            _track.Project?.Host?.RaiseTrackEventCountChanged();
         }
     }
 
@@ -166,7 +166,7 @@ namespace CalsaVel.Lordedor
             set
             {
                 _start = value;
-                Track?.Project?.Lordedor.RaiseTrackEventTimeChanged();
+                Track?.Project?.Host?.RaiseTrackEventTimeChanged();
             }
         }
 
@@ -176,7 +176,7 @@ namespace CalsaVel.Lordedor
             set
             {
                 _length = value;
-                Track?.Project?.Lordedor.RaiseTrackEventTimeChanged();
+                Track?.Project?.Host?.RaiseTrackEventTimeChanged();
             }
         }
 
@@ -195,7 +195,7 @@ namespace CalsaVel.Lordedor
             set
             {
                 _selected = value;
-                Track?.Project?.Lordedor.RaiseTrackEventStateChanged();
+                Track?.Project?.Host?.RaiseTrackEventStateChanged();
             }
         }
 

@@ -69,7 +69,8 @@ namespace CalsaVel.Lordedor.Host
 
                 foreach (CustomCommand command in commands)
                 {
-                    Console.WriteLine(command.Category + "\t" + command.Name + "\t" + command.DisplayName);
+                    command.ShowMenu();
+                    Console.WriteLine(command.Category + "\t" + command.Name + "\t" + command.DisplayName + (command.Checked ? "\t(open)" : ""));
                 }
 
                 if (commandName != null && !DomainManager.LordedorDomainManager.InvokeCustomCmdByName(commandName))
