@@ -14,7 +14,6 @@ namespace CalsaVel.Lordedor
     /// </summary>
     public class Lordedor
     {
-        private static Lordedor _current;
         private readonly PreferenceStore _preferences;
         private readonly Dictionary<string, object> _dockViews = new Dictionary<string, object>();
 
@@ -52,13 +51,12 @@ namespace CalsaVel.Lordedor
             Renderers = Renderers.CreateDefault();
             Generators = PlugInNode.CreateGenerators();
             Project.ActiveProject = new Project(this);
-            _current = this;
             DomainManager.LordedorDomainManager.SetLordedor(this);
         }
 
         internal static Lordedor Current
         {
-            get { return _current; }
+            get { return DomainManager.LordedorDomainManager.GetLordedor(); }
         }
 
         public string RootDirectory { get; }
