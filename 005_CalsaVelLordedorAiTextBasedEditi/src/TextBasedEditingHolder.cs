@@ -63,7 +63,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing
             {
                 if (!_lordedor.IsSubscriptionLicense)
                 {
-                    InformationDialog.ShowDialogOk(_viewName, Lordedor.LRZ("NeedSubscription", null));
+                    LordedorUtilities.InformationDialog.ShowDialogOk(_viewName, Lordedor.LRZ("NeedSubscription", null));
                     return;
                 }
 
