@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using SoldaRia.Services.TextToSpeech.Kokoro;
 
 namespace SoldaRia.Services {
     public class EspeakPhonemizer : IDisposable {

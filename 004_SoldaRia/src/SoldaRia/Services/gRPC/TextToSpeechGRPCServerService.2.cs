@@ -11,6 +11,8 @@ public partial class TextToSpeechGrpcServerService : TTS.TextToSpeech.TextToSpee
 {
         private sealed partial class TtsStreamAudioChunkWriter : IServerStreamWriter<TTS.AudioChunk>
         {
+            private readonly IServerStreamWriter<TTS.TtsStreamResponse> _responseStream;
+
             public TtsStreamAudioChunkWriter(IServerStreamWriter<TTS.TtsStreamResponse> responseStream)
             {
                 _responseStream = responseStream;
