@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System;
 using System.Runtime.InteropServices;
+using NAudio.Wave;
 
 namespace SoldaRia.Services;
 

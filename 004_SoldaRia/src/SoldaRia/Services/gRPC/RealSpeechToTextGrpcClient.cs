@@ -194,7 +194,7 @@ public class RealSpeechToTextGrpcClient : IDisposable
 			{
 				var response = responseStream.Current;
 
-				if (response.Word == "__PROGRESS__")
+				if (response.Word.StartsWith("[_PROGRESS|"))
 				{
 					// This is a progress update from the server - ignore for UI display
 					_logger.LogDebug("Skipping progress update: {StartTime} - {EndTime}", response.StartTime, response.EndTime);
@@ -224,7 +224,7 @@ public class RealSpeechToTextGrpcClient : IDisposable
 
 					switch (errorType)
 					{
-						case "[_NO_AUDIO_]":
+						case "[_NO_SPEECH_]":
 							_logger.LogWarning("Server found no audio content to process: {Details}", details);
 							continue;
 
