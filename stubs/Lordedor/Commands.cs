@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace CalsaVel.Lordedor
 {
@@ -75,6 +76,7 @@ namespace CalsaVel.Lordedor
         public static class LordedorDomainManager
         {
             private static Lordedor _lordedor;
+            private static readonly AsyncLocal<Lordedor> _flowLordedor = new AsyncLocal<Lordedor>();
             private static readonly Dictionary<string, CustomCommand> _commands = new Dictionary<string, CustomCommand>();
 
             /// <summary>
@@ -85,14 +87,18 @@ namespace CalsaVel.Lordedor
                 ["Edit.SwapProxy"] = lordedor => lordedor.Project.SwapProxyFiles()
             };
 
+            /// <summary>
+            /// The host started in the calling flow, else the one started last.
+            /// </summary>
             public static Lordedor GetLordedor()
             {
-                return _lordedor;
+                return _flowLordedor.Value ?? _lordedor;
             }
 
             internal static void SetLordedor(Lordedor lordedor)
             {
                 _lordedor = lordedor;
+                _flowLordedor.Value = lordedor;
             }
 
             /// <summary>
@@ -111,9 +117,10 @@ namespace CalsaVel.Lordedor
             /// </summary>
             public static bool InvokeCustomCmdByName(string name)
             {
-                if (_hostCommands.TryGetValue(name, out Action<Lordedor> hostCommand) && _lordedor != null)
+                Lordedor lordedor = GetLordedor();
+                if (_hostCommands.TryGetValue(name, out Action<Lordedor> hostCommand) && lordedor != null)
                 {
-                    hostCommand(_lordedor);
+                    hostCommand(lordedor);
                     return true;
                 }
                 if (!_commands.TryGetValue(name, out CustomCommand command))

@@ -27,7 +27,13 @@ namespace CalsaVel.Lordedor
             Audio = new ProjectAudioProperties();
         }
 
-        public static Project ActiveProject { get; internal set; }
+        /// <summary>
+        /// The open project of the running host.
+        /// </summary>
+        public static Project ActiveProject
+        {
+            get { return Lordedor.Current?.Project; }
+        }
 
         internal Lordedor Lordedor { get; }
 
@@ -36,7 +42,7 @@ namespace CalsaVel.Lordedor
         /// </summary>
         internal Lordedor Host
         {
-            get { return ActiveProject == this ? Lordedor : null; }
+            get { return Lordedor.Project == this ? Lordedor : null; }
         }
 
         public string FilePath { get; set; }
