@@ -1,0 +1,290 @@
+/*
+ * Stand-in for the ElevenLabs web API on loopback. Every request must carry the configured key in
+ * the xi-api-key header, else it gets 401. The account, the models and the voices come from the
+ * embedded data file; voices are paged by page_size and next_page_token. Speech and dialogue are
+ * spoken by espeak-ng (Debian's package) in the voice's language and returned as WAV or raw PCM at
+ * the rate the output_format asks for; formats it cannot encode (MP3, Opus, u-law) get 422.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace ElevenLabsServer
+{
+    public class Server : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly string _apiKey;
+        private readonly JsonElement _user;
+        private readonly JsonElement _models;
+        private readonly List<JsonElement> _voices;
+
+        public Server(int port, string apiKey)
+        {
+            BaseUrl = $"http://localhost:{port}";
+            _listener.Prefixes.Add(BaseUrl + "/");
+            _apiKey = apiKey;
+
+            using (var stream = typeof(Server).Assembly.GetManifestResourceStream("elevenlabs-data.json"))
+            {
+                var data = JsonDocument.Parse(stream).RootElement.Clone();
+                _user = data.GetProperty("user");
+                _models = data.GetProperty("models");
+                _voices = data.GetProperty("voices").EnumerateArray().ToList();
+            }
+        }
+
+        public string BaseUrl { get; }
+
+        public void Start()
+        {
+            _listener.Start();
+            Task.Run(AcceptLoop);
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+
+        private async Task AcceptLoop()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await _listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                _ = Task.Run(() => Handle(context));
+            }
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            var request = context.Request;
+            var response = context.Response;
+            try
+            {
+                if (request.Headers["xi-api-key"] != _apiKey)
+                {
+                    WriteError(response, 401, "invalid_api_key", "Invalid API key");
+                    return;
+                }
+
+                var path = request.Url.AbsolutePath.TrimEnd('/');
+                var method = request.HttpMethod;
+                if (method == "GET" && path == "/v1/user")
+                    WriteJson(response, 200, _user);
+                else if (method == "GET" && path == "/v1/user/subscription")
+                    WriteJson(response, 200, _user.GetProperty("subscription"));
+                else if (method == "GET" && path == "/v1/models")
+                    WriteJson(response, 200, _models);
+                else if (method == "GET" && path == "/v2/voices")
+                    WriteJson(response, 200, VoicePage(request.QueryString));
+                else if (method == "POST" && path.StartsWith("/v1/text-to-speech/"))
+                    Speak(request, response, path.Substring("/v1/text-to-speech/".Length));
+                else if (method == "POST" && path == "/v1/text-to-dialogue")
+                    Speak(request, response, null);
+                else
+                    WriteError(response, 404, "not_found", "Not found: " + path);
+            }
+            catch (Exception ex)
+            {
+                WriteError(response, 500, "internal_error", ex.Message);
+            }
+        }
+
+        private object VoicePage(System.Collections.Specialized.NameValueCollection query)
+        {
+            int pageSize = int.TryParse(query["page_size"], out var size) && size > 0 ? Math.Min(size, 100) : 10;
+            int start = int.TryParse(query["next_page_token"], out var token) && token > 0 ? token : 0;
+            var page = _voices.Skip(start).Take(pageSize).ToList();
+            bool hasMore = start + page.Count < _voices.Count;
+            return new
+            {
+                voices = page,
+                has_more = hasMore,
+                total_count = _voices.Count,
+                next_page_token = hasMore ? (start + page.Count).ToString() : null
+            };
+        }
+
+        private void Speak(HttpListenerRequest request, HttpListenerResponse response, string voiceId)
+        {
+            JsonElement body;
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                body = JsonDocument.Parse(reader.ReadToEnd()).RootElement.Clone();
+
+            var outputFormat = request.QueryString["output_format"] ?? "mp3_44100_128";
+            var parts = outputFormat.Split('_');
+            if (parts.Length < 2 || (parts[0] != "wav" && parts[0] != "pcm") || !int.TryParse(parts[1], out var sampleRate))
+            {
+                WriteError(response, 422, "unsupported_output_format", $"This server makes wav_* and pcm_* audio only, not {outputFormat}.");
+                return;
+            }
+
+            var lines = new List<(string Text, string VoiceId)>();
+            if (voiceId != null)
+                lines.Add((StringProperty(body, "text"), Uri.UnescapeDataString(voiceId)));
+            else if (body.TryGetProperty("inputs", out var inputs))
+                lines.AddRange(inputs.EnumerateArray().Select(input => (StringProperty(input, "text"), StringProperty(input, "voice_id"))));
+
+            if (lines.Count == 0 || lines.Any(line => string.IsNullOrWhiteSpace(line.Text)))
+            {
+                WriteError(response, 422, "invalid_text", "Text is required.");
+                return;
+            }
+
+            var samples = new List<short>();
+            foreach (var (text, id) in lines)
+            {
+                var voice = _voices.FirstOrDefault(v => v.GetProperty("voice_id").GetString() == id);
+                if (voice.ValueKind == JsonValueKind.Undefined)
+                {
+                    WriteError(response, 404, "voice_not_found", $"A voice with the voice_id {id} was not found.");
+                    return;
+                }
+
+                var language = StringProperty(body, "language_code") ?? VoiceLanguage(voice);
+                samples.AddRange(Resample(Espeak(text, language, out var espeakRate), espeakRate, sampleRate));
+            }
+
+            var pcm = new byte[samples.Count * 2];
+            Buffer.BlockCopy(samples.ToArray(), 0, pcm, 0, pcm.Length);
+            var audio = parts[0] == "wav" ? Wav(pcm, sampleRate) : pcm;
+
+            response.StatusCode = 200;
+            response.ContentType = parts[0] == "wav" ? "audio/wav" : "audio/pcm";
+            response.Headers["request-id"] = Guid.NewGuid().ToString("N");
+            response.Headers["x-character-count"] = lines.Sum(line => line.Text.Length).ToString();
+            response.ContentLength64 = audio.Length;
+            response.OutputStream.Write(audio, 0, audio.Length);
+            response.Close();
+        }
+
+        private static string VoiceLanguage(JsonElement voice)
+        {
+            if (voice.TryGetProperty("verified_languages", out var languages) && languages.GetArrayLength() > 0)
+                return StringProperty(languages[0], "language") ?? "en";
+            return voice.TryGetProperty("labels", out var labels) ? StringProperty(labels, "language") ?? "en" : "en";
+        }
+
+        private static string StringProperty(JsonElement element, string name)
+        {
+            return element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        }
+
+        /// <summary>
+        /// Speaks the text with espeak-ng and returns its 16-bit mono samples.
+        /// </summary>
+        private static short[] Espeak(string text, string language, out int sampleRate)
+        {
+            var startInfo = new ProcessStartInfo("espeak-ng")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            foreach (var argument in new[] { "-v", language, "--stdout", "--stdin" })
+                startInfo.ArgumentList.Add(argument);
+
+            byte[] wav;
+            using (var process = Process.Start(startInfo))
+            {
+                process.StandardInput.Write(text);
+                process.StandardInput.Close();
+                using (var buffer = new MemoryStream())
+                {
+                    process.StandardOutput.BaseStream.CopyTo(buffer);
+                    wav = buffer.ToArray();
+                }
+                process.WaitForExit();
+            }
+
+            // Walk the RIFF chunks: "fmt " holds the rate, "data" the samples (its size may be unset on a pipe).
+            sampleRate = 22050;
+            for (int offset = 12; offset + 8 <= wav.Length;)
+            {
+                var id = Encoding.ASCII.GetString(wav, offset, 4);
+                var size = BitConverter.ToInt32(wav, offset + 4);
+                if (id == "fmt ")
+                    sampleRate = BitConverter.ToInt32(wav, offset + 12);
+                if (id == "data")
+                {
+                    var available = wav.Length - offset - 8;
+                    var samples = new short[(size > 0 && size <= available ? size : available) / 2];
+                    Buffer.BlockCopy(wav, offset + 8, samples, 0, samples.Length * 2);
+                    return samples;
+                }
+                if (size < 0)
+                    break;
+                offset += 8 + size;
+            }
+            throw new InvalidOperationException("espeak-ng returned no audio.");
+        }
+
+        private static short[] Resample(short[] input, int fromRate, int toRate)
+        {
+            if (fromRate == toRate || input.Length == 0)
+                return input;
+            var output = new short[(int)((long)input.Length * toRate / fromRate)];
+            for (int i = 0; i < output.Length; i++)
+            {
+                double position = (double)i * fromRate / toRate;
+                int index = Math.Min((int)position, input.Length - 1);
+                int next = Math.Min(index + 1, input.Length - 1);
+                output[i] = (short)(input[index] + (position - index) * (input[next] - input[index]));
+            }
+            return output;
+        }
+
+        private static byte[] Wav(byte[] pcm, int sampleRate)
+        {
+            using (var stream = new MemoryStream())
+            using (var writer = new BinaryWriter(stream))
+            {
+                writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+                writer.Write(36 + pcm.Length);
+                writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)1);
+                writer.Write(sampleRate);
+                writer.Write(sampleRate * 2);
+                writer.Write((short)2);
+                writer.Write((short)16);
+                writer.Write(Encoding.ASCII.GetBytes("data"));
+                writer.Write(pcm.Length);
+                writer.Write(pcm);
+                writer.Flush();
+                return stream.ToArray();
+            }
+        }
+
+        private static void WriteError(HttpListenerResponse response, int status, string code, string message)
+        {
+            WriteJson(response, status, new { detail = new { status = code, message } });
+        }
+
+        private static void WriteJson(HttpListenerResponse response, int status, object value)
+        {
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(value);
+            response.StatusCode = status;
+            response.ContentType = "application/json";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+    }
+}
