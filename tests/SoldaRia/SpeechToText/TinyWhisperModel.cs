@@ -18,7 +18,7 @@ internal static class TinyWhisperModel
     private const int Mels = 80;
     private const int FftBins = 201;
 
-    public static void Write(string path, int seed = 7)
+    public static void Write(string path, int seed = 3)
     {
         var random = new Random(seed);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
