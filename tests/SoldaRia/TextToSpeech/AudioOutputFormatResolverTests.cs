@@ -16,7 +16,7 @@ public sealed class AudioOutputFormatResolverTests
     [InlineData("pro", AudioQualityPreference.BestCompressed, "mp3_44100_192")]
     [InlineData("scale", AudioQualityPreference.Compatible, "mp3_44100_128")]
     [InlineData(null, AudioQualityPreference.BestAvailable, "mp3_44100_128")]
-    public void BestFormatFollowsTheTierAndThePreference(string tier, AudioQualityPreference preference, string expected)
+    public void BestFormatFollowsTheTierAndThePreference(string? tier, AudioQualityPreference preference, string expected)
     {
         var recommendation = new AudioOutputFormatResolver().ResolveBestFormat(Subscription(tier), preference);
 
@@ -24,7 +24,7 @@ public sealed class AudioOutputFormatResolverTests
         Assert.True(ElevenLabsOutputFormats.IsValid(recommendation.OutputFormat));
     }
 
-    private static ElevenLabsSubscriptionInfo Subscription(string tier) => new(
+    private static ElevenLabsSubscriptionInfo Subscription(string? tier) => new(
         tier, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
         Array.Empty<ElevenLabsInvoiceInfo>(), null, null, null, null, null, null, null, null, false, false,
         new Dictionary<string, JsonElement>());

@@ -28,6 +28,22 @@ public sealed class TextToSpeechGrpcTests : IClassFixture<TtsServerFixture>
     }
 
     [Fact]
+    public async Task PausesAfterCommasAndSentenceEndsAddTheirSilence()
+    {
+        const string text = "One, two. Three";
+        int plain = (await SynthesizeAsync(OfflineRequest(text))).Length;
+
+        var withCommaPause = OfflineRequest(text);
+        withCommaPause.CommaPauseSeconds = 0.5;
+        var withPeriodPause = OfflineRequest(text);
+        withPeriodPause.PeriodPauseSeconds = 0.25;
+
+        // 24 kHz, 16-bit mono: one second is 48000 bytes; one comma and one period in the text.
+        Assert.Equal(plain + 24000, (await SynthesizeAsync(withCommaPause)).Length);
+        Assert.Equal(plain + 12000, (await SynthesizeAsync(withPeriodPause)).Length);
+    }
+
+    [Fact]
     public async Task SynthesizeWithStatusReportsItsStagesAroundTheAudio()
     {
         using var call = _server.Client.SynthesizeWithStatus(OfflineRequest("Status, please."));

@@ -9,6 +9,15 @@ using Xunit;
 namespace CalsaVel.Tests.SoldaRia.TextToSpeech;
 
 /// <summary>
+/// SoldaRia's models directory and ELEVENLABS_BASE_URL are process-wide, so the tests that set them run apart
+/// from every other collection.
+/// </summary>
+[CollectionDefinition("SoldaRia speech to text", DisableParallelization = true)]
+public sealed class SoldaRiaSettingsCollection
+{
+}
+
+/// <summary>
 /// SoldaRia's gRPC server started through GrpcServerManager on a free loopback port, with a Kokoro model and
 /// one voice file in a temporary models folder, and the ElevenLabs stand-in as the ElevenLabs API.
 /// </summary>
