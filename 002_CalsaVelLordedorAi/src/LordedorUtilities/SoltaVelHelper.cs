@@ -105,7 +105,7 @@ public static class SoltaVelHelper
             }
 
             ActivePort = port;
-            ReferenceCount = 1;
+            ReferenceCount++;
             return true;
         }
     }
