@@ -61,12 +61,6 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing
 
             System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                if (!_lordedor.IsSubscriptionLicense)
-                {
-                    LordedorUtilities.InformationDialog.ShowDialogOk(_viewName, Lordedor.LRZ("NeedSubscription", null));
-                    return;
-                }
-
                 try
                 {
                     if (!EnsureTrayAppIsRunning())
@@ -106,7 +100,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing
             }
             if (string.IsNullOrEmpty(_trayAppPath)) return false;
 
-            string appArgs = $"-m -stt -grpc -server localhost:{_port}";
+            string appArgs = $"-m -stt -grpc -port {_port}";
             return SoltaVelHelper.AcquireService(_trayAppPath, appArgs, _port, _lordedor);
         }
     }
