@@ -15,12 +15,13 @@ namespace CalsaVel.Lordedor
     }
 
     /// <summary>
-    /// A time held in Nanos, which count 100-nanosecond units (10,000 per millisecond). Frames are
+    /// A time held in Nanos, which count 10-nanosecond units (100,000 per millisecond). Frames are
     /// counted at the frame rate of the active project.
     /// </summary>
     public class Timecode : IComparable<Timecode>
     {
-        public const long NanosPerMillisecond = 10000;
+        public const long NanosPerMillisecond = 100000;
+        public const long NanosPerSecond = NanosPerMillisecond * 1000;
         public const double DefaultFrameRate = 30.0;
 
         public Timecode()
@@ -103,7 +104,7 @@ namespace CalsaVel.Lordedor
                 case RulerFormat.AbsoluteFrames:
                     return FrameCount.ToString(CultureInfo.CurrentCulture);
                 default:
-                    TimeSpan span = TimeSpan.FromTicks(Math.Abs(Nanos));
+                    TimeSpan span = TimeSpan.FromTicks(Math.Abs(Nanos) / (NanosPerMillisecond / TimeSpan.TicksPerMillisecond));
                     string sign = Nanos < 0 ? "-" : "";
                     return string.Format(CultureInfo.CurrentCulture, "{0}{1:00}:{2:00}:{3:00}{4}{5:000}",
                         sign, (int)span.TotalHours, span.Minutes, span.Seconds,

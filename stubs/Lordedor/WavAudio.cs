@@ -28,7 +28,7 @@ namespace CalsaVel.Lordedor
 
         public Timecode Length
         {
-            get { return Timecode.FromNanos((long)FrameCount * 10000000L / SampleRate); }
+            get { return Timecode.FromNanos((long)FrameCount * Timecode.NanosPerSecond / SampleRate); }
         }
 
         public static WavAudio Read(string filePath)
@@ -153,12 +153,12 @@ namespace CalsaVel.Lordedor
         public byte[] ToPcm16(Timecode offset, Timecode length, int sampleRate, int channelCount)
         {
             var mix = new float[channelCount][];
-            int frames = (int)(length.Nanos * sampleRate / 10000000L);
+            int frames = (int)(length.Nanos * sampleRate / Timecode.NanosPerSecond);
             for (int c = 0; c < channelCount; c++)
             {
                 mix[c] = new float[frames];
             }
-            MixInto(mix, sampleRate, 0, offset.Nanos / 1e7);
+            MixInto(mix, sampleRate, 0, offset.Nanos / (double)Timecode.NanosPerSecond);
             return AudioMixer.ToPcm(mix, 16);
         }
 
@@ -212,7 +212,7 @@ namespace CalsaVel.Lordedor
             int sampleRate = (int)template.AudioSampleRate;
             int channelCount = template.AudioChannelCount;
             var mix = new float[channelCount][];
-            int frames = (int)(length.Nanos * sampleRate / 10000000L);
+            int frames = (int)(length.Nanos * sampleRate / Timecode.NanosPerSecond);
             for (int c = 0; c < channelCount; c++)
             {
                 mix[c] = new float[frames];
@@ -237,14 +237,14 @@ namespace CalsaVel.Lordedor
                         project.Lordedor?.LogEvent("Render: cannot read " + take.Media.FilePath);
                         return RenderStatus.Failed;
                     }
-                    int startFrame = (int)((trackEvent.Start - start).Nanos * sampleRate / 10000000L);
+                    int startFrame = (int)((trackEvent.Start - start).Nanos * sampleRate / Timecode.NanosPerSecond);
                     var eventMix = new float[channelCount][];
-                    int eventFrames = (int)(trackEvent.Length.Nanos * sampleRate / 10000000L);
+                    int eventFrames = (int)(trackEvent.Length.Nanos * sampleRate / Timecode.NanosPerSecond);
                     for (int c = 0; c < channelCount; c++)
                     {
                         eventMix[c] = new float[eventFrames];
                     }
-                    audio.MixInto(eventMix, sampleRate, 0, take.Offset.Nanos / 1e7);
+                    audio.MixInto(eventMix, sampleRate, 0, take.Offset.Nanos / (double)Timecode.NanosPerSecond);
                     for (int c = 0; c < channelCount; c++)
                     {
                         for (int i = 0; i < eventFrames; i++)

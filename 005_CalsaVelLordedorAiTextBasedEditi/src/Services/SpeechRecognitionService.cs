@@ -358,8 +358,8 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Services
 
         /// <summary>
         /// Accepts decimal seconds written with a dot or a comma, parsed in the invariant culture,
-        /// then scales them to nanoseconds and divides by 100 before storing the value in Nanos.
-        /// Example: "1,25" becomes 1.25, then 1250000000, then 12500000. The cast to long
+        /// then scales them to nanoseconds and divides by 10 before storing the value in Nanos.
+        /// Example: "1,25" becomes 1.25, then 1250000000, then 125000000. The cast to long
         /// truncates toward zero. Empty or unparsable input yields a default TimeCode.
         /// </summary>
         private TimeCode ParseTimeString(string timeString)
@@ -379,8 +379,8 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Services
                     // Convert total seconds to nanoseconds directly
                     long totalNanos = (long)(totalSeconds * 1e9);
 
-                    // Lordedor TimeCode counts 100 ns units: divide by 100
-                    totalNanos /= 100;
+                    // Apply Lordedor TimeCode quirk: divide by 10 to remove extra precision
+                    totalNanos /= 10;
 
                     return new TimeCode
                     {
