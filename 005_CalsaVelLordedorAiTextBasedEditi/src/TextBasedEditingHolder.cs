@@ -1,9 +1,9 @@
 /*
  * Registers a hidden "TextBasedEditing" view command with the host and opens the transcript panel
  * in a dock view when it is invoked. Clicks are ignored until the host raises AppInitialized, and
- * an already open panel is only brought forward. Otherwise, on the WPF dispatcher, the code checks
- * for a subscription license, makes sure SoldaRia runs with its speech-to-text gRPC server on a
- * port, and builds the view; the speech analysis then finds SoldaRia on that port.
+ * an already open panel is only brought forward. Otherwise, on the WPF dispatcher, the code makes
+ * sure SoldaRia runs with its speech-to-text gRPC server on a port, and builds the view; the
+ * speech analysis then finds SoldaRia on that port.
  */
 using System;
 using CalsaVel.Lordedor;
