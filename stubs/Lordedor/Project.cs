@@ -53,9 +53,16 @@ namespace CalsaVel.Lordedor
         }
 
         /// <summary>
-        /// The folder the last render went to.
+        /// The folder the last render went to; before the first render, the project's folder, or
+        /// Documents for an unsaved project.
         /// </summary>
-        public string RenderPath { get; set; }
+        public string RenderPath
+        {
+            get { return _renderPath ?? (string.IsNullOrEmpty(FilePath) ? Environment.GetFolderPath(Environment.SpecialFolder.Personal) : Path.GetDirectoryName(FilePath)); }
+            set { _renderPath = value; }
+        }
+
+        private string _renderPath;
 
         public Tracks Tracks { get; }
 
