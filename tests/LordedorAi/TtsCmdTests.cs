@@ -1,9 +1,8 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using CalsaVel.Lordedor.Ai;
+using CalsaVel.Tests.SoldaRia.TextToSpeech;
 using Microsoft.Extensions.Logging.Abstractions;
 using SoldaRia.Configuration;
 using SoldaRia.Services;
@@ -47,7 +46,7 @@ public sealed class TtsCmdTests : IDisposable
         Directory.CreateDirectory(AppConfig.Paths.KokoroVoicesPath);
         string voice = Path.Combine(AppConfig.Paths.KokoroVoicesPath, "am_adam.npy");
         File.WriteAllBytes(voice, new byte[] { 0x93, (byte)'N', (byte)'U', (byte)'M', (byte)'P', (byte)'Y', 1, 0 });
-        var server = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = FreePort() };
+        var server = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = TtsServerFixture.FreePort() };
         await server.StartServerAsync();
         try
         {
@@ -80,7 +79,7 @@ public sealed class TtsCmdTests : IDisposable
     [Fact]
     public async Task SynthesisWithSoldaRiaDownLeavesNoAudio()
     {
-        var cmd = new TtsCmd(_lordedor, FreePort());
+        var cmd = new TtsCmd(_lordedor, TtsServerFixture.FreePort());
 
         await cmd.SynthesizeAsync("Nobody is listening.");
 
@@ -89,14 +88,5 @@ public sealed class TtsCmdTests : IDisposable
         Assert.Empty(Directory.GetFiles(TtsFolder));
         Assert.Empty(_lordedor.Project.Tracks);
         Assert.Equal(0, _lordedor.Project.MediaPool.Count);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

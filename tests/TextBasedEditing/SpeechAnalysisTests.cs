@@ -1,9 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
 using CalsaVel.Lordedor;
 using CalsaVel.Lordedor.Ai.TextBasedEditing.Models;
 using CalsaVel.Lordedor.Ai.TextBasedEditing.Services;
 using CalsaVel.Tests.SoldaRia.SpeechToText;
+using CalsaVel.Tests.SoldaRia.TextToSpeech;
 using Microsoft.Extensions.Logging.Abstractions;
 using SoldaRia.Services;
 using STTClient.Model;
@@ -22,19 +21,10 @@ namespace CalsaVel.Tests.TextBasedEditing
             _speech = speech;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task AnalysisStreamsTheWavToSoldaRiaAndGetsTimedWords()
         {
-            var server = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = FreePort() };
+            var server = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = TtsServerFixture.FreePort() };
             await server.StartServerAsync();
             var words = new List<SpeechRecognitionWord>();
             var cancels = new List<SpeechRecognitionCanceledResult>();
@@ -84,7 +74,7 @@ namespace CalsaVel.Tests.TextBasedEditing
         [Fact]
         public async Task RecognitionServiceHandsOnOnlySpokenWordsOfAFile()
         {
-            var server = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = FreePort() };
+            var server = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = TtsServerFixture.FreePort() };
             await server.StartServerAsync();
             var words = new List<Word>();
             var progress = new List<double>();

@@ -1,4 +1,4 @@
-using System.Text;
+using NAudio.Wave;
 
 namespace CalsaVel.Tests.TextBasedEditing
 {
@@ -9,24 +9,9 @@ namespace CalsaVel.Tests.TextBasedEditing
     {
         public static void Write(string path, short[] samples, int sampleRate)
         {
-            using (var writer = new BinaryWriter(File.Create(path)))
+            using (var writer = new WaveFileWriter(path, new WaveFormat(sampleRate, 16, 1)))
             {
-                writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-                writer.Write(36 + samples.Length * 2);
-                writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-                writer.Write(16);
-                writer.Write((short)1);
-                writer.Write((short)1);
-                writer.Write(sampleRate);
-                writer.Write(sampleRate * 2);
-                writer.Write((short)2);
-                writer.Write((short)16);
-                writer.Write(Encoding.ASCII.GetBytes("data"));
-                writer.Write(samples.Length * 2);
-                foreach (short sample in samples)
-                {
-                    writer.Write(sample);
-                }
+                writer.WriteSamples(samples, 0, samples.Length);
             }
         }
 

@@ -1,7 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
 using CalsaVel.Lordedor.Storyblocks;
 using CalsaVel.Lordedor.Storyblocks.Request.Licensing;
+using CalsaVel.Tests.SoldaRia.TextToSpeech;
 
 namespace CalsaVel.Tests.UnifiedExplorer;
 
@@ -14,12 +13,7 @@ public sealed class StoryblocksServerFixture : IDisposable
 
     public StoryblocksServerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-
-        Server = new StoryblocksServer.Server(port, Keys.PublicKey, Keys.PrivateKey);
+        Server = new StoryblocksServer.Server(TtsServerFixture.FreePort(), Keys.PublicKey, Keys.PrivateKey);
         Server.Start();
     }
 

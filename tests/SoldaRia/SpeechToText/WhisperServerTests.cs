@@ -1,5 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
+using CalsaVel.Tests.SoldaRia.TextToSpeech;
 using Google.Protobuf;
 using Grpc.Core;
 using Grpc.Net.Client;
@@ -139,12 +138,7 @@ public class WhisperServerTests : IClassFixture<SpeechFixture>
 
     private static async Task<RunningServer> StartServerAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        var manager = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = port };
+        var manager = new GrpcServerManager(NullLogger<GrpcServerManager>.Instance) { ServerPort = TtsServerFixture.FreePort() };
         await manager.StartServerAsync();
         return new RunningServer(manager);
     }
