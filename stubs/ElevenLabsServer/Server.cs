@@ -1,9 +1,10 @@
 /*
  * Stand-in for the ElevenLabs web API on loopback. Every request must carry the configured key in
  * the xi-api-key header, else it gets 401. The account, the models and the voices come from the
- * embedded data file; voices are paged by page_size and next_page_token. Speech and dialogue are
- * spoken by espeak-ng (Debian's package) in the voice's language and returned as WAV or raw PCM at
- * the rate the output_format asks for; formats it cannot encode (MP3, Opus, u-law) get 422.
+ * embedded data file (a free-tier account); voices are paged by page_size and next_page_token.
+ * Speech is spoken by espeak-ng (Debian's package) in the voice's language and returned as WAV, raw
+ * PCM or MP3 (encoded by Debian's lame) at the rate and bit rate the output_format asks for; formats
+ * it cannot encode (Opus, u-law, a-law) get 422.
  */
 using System;
 using System.Collections.Generic;
@@ -94,8 +95,6 @@ namespace ElevenLabsServer
                     WriteJson(response, 200, VoicePage(request.QueryString));
                 else if (method == "POST" && path.StartsWith("/v1/text-to-speech/"))
                     Speak(request, response, path.Substring("/v1/text-to-speech/".Length));
-                else if (method == "POST" && path == "/v1/text-to-dialogue")
-                    Speak(request, response, null);
                 else
                     WriteError(response, 404, "not_found", "Not found: " + path);
             }
@@ -128,46 +127,39 @@ namespace ElevenLabsServer
 
             var outputFormat = request.QueryString["output_format"] ?? "mp3_44100_128";
             var parts = outputFormat.Split('_');
-            if (parts.Length < 2 || (parts[0] != "wav" && parts[0] != "pcm") || !int.TryParse(parts[1], out var sampleRate))
+            int bitRate = 0;
+            if (parts.Length < 2 || (parts[0] != "wav" && parts[0] != "pcm" && parts[0] != "mp3") || !int.TryParse(parts[1], out var sampleRate)
+                || (parts[0] == "mp3" && (parts.Length < 3 || !int.TryParse(parts[2], out bitRate))))
             {
-                WriteError(response, 422, "unsupported_output_format", $"This server makes wav_* and pcm_* audio only, not {outputFormat}.");
+                WriteError(response, 422, "unsupported_output_format", $"This server makes mp3_*, wav_* and pcm_* audio only, not {outputFormat}.");
                 return;
             }
 
-            var lines = new List<(string Text, string VoiceId)>();
-            if (voiceId != null)
-                lines.Add((StringProperty(body, "text"), Uri.UnescapeDataString(voiceId)));
-            else if (body.TryGetProperty("inputs", out var inputs))
-                lines.AddRange(inputs.EnumerateArray().Select(input => (StringProperty(input, "text"), StringProperty(input, "voice_id"))));
-
-            if (lines.Count == 0 || lines.Any(line => string.IsNullOrWhiteSpace(line.Text)))
+            var text = StringProperty(body, "text");
+            if (string.IsNullOrWhiteSpace(text))
             {
                 WriteError(response, 422, "invalid_text", "Text is required.");
                 return;
             }
 
-            var samples = new List<short>();
-            foreach (var (text, id) in lines)
+            voiceId = Uri.UnescapeDataString(voiceId);
+            var voice = _voices.FirstOrDefault(v => v.GetProperty("voice_id").GetString() == voiceId);
+            if (voice.ValueKind == JsonValueKind.Undefined)
             {
-                var voice = _voices.FirstOrDefault(v => v.GetProperty("voice_id").GetString() == id);
-                if (voice.ValueKind == JsonValueKind.Undefined)
-                {
-                    WriteError(response, 404, "voice_not_found", $"A voice with the voice_id {id} was not found.");
-                    return;
-                }
-
-                var language = StringProperty(body, "language_code") ?? VoiceLanguage(voice);
-                samples.AddRange(Resample(Espeak(text, language, out var espeakRate), espeakRate, sampleRate));
+                WriteError(response, 404, "voice_not_found", $"A voice with the voice_id {voiceId} was not found.");
+                return;
             }
 
-            var pcm = new byte[samples.Count * 2];
-            Buffer.BlockCopy(samples.ToArray(), 0, pcm, 0, pcm.Length);
-            var audio = parts[0] == "wav" ? Wav(pcm, sampleRate) : pcm;
+            var language = StringProperty(body, "language_code") ?? VoiceLanguage(voice);
+            var samples = Resample(Espeak(text, language, out var espeakRate), espeakRate, sampleRate);
+            var pcm = new byte[samples.Length * 2];
+            Buffer.BlockCopy(samples, 0, pcm, 0, pcm.Length);
+            var audio = parts[0] == "wav" ? Wav(pcm, sampleRate) : parts[0] == "mp3" ? Mp3(pcm, sampleRate, bitRate) : pcm;
 
             response.StatusCode = 200;
-            response.ContentType = parts[0] == "wav" ? "audio/wav" : "audio/pcm";
+            response.ContentType = parts[0] == "wav" ? "audio/wav" : parts[0] == "mp3" ? "audio/mpeg" : "audio/pcm";
             response.Headers["request-id"] = Guid.NewGuid().ToString("N");
-            response.Headers["x-character-count"] = lines.Sum(line => line.Text.Length).ToString();
+            response.Headers["x-character-count"] = text.Length.ToString();
             response.ContentLength64 = audio.Length;
             response.OutputStream.Write(audio, 0, audio.Length);
             response.Close();
@@ -247,6 +239,37 @@ namespace ElevenLabsServer
                 output[i] = (short)(input[index] + (position - index) * (input[next] - input[index]));
             }
             return output;
+        }
+
+        /// <summary>
+        /// Encodes 16-bit mono samples as MP3 with lame at the given rate and bit rate (kbps).
+        /// </summary>
+        private static byte[] Mp3(byte[] pcm, int sampleRate, int bitRate)
+        {
+            var kiloHertz = (sampleRate / 1000.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var startInfo = new ProcessStartInfo("lame")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            foreach (var argument in new[] { "--quiet", "-r", "-s", kiloHertz, "--bitwidth", "16", "--signed", "--little-endian",
+                         "-m", "m", "-b", bitRate.ToString(), "--resample", kiloHertz, "-", "-" })
+                startInfo.ArgumentList.Add(argument);
+
+            using (var process = Process.Start(startInfo))
+            using (var buffer = new MemoryStream())
+            {
+                var writing = Task.Run(() =>
+                {
+                    process.StandardInput.BaseStream.Write(pcm, 0, pcm.Length);
+                    process.StandardInput.Close();
+                });
+                process.StandardOutput.BaseStream.CopyTo(buffer);
+                writing.Wait();
+                process.WaitForExit();
+                return buffer.ToArray();
+            }
         }
 
         private static byte[] Wav(byte[] pcm, int sampleRate)

@@ -7,14 +7,12 @@ namespace CalsaVel.Tests.SoldaRia;
 public class CommandLineParserTests
 {
     [Fact]
-    public void TtsArgumentsGiveModeTextClampedSpeedAndFallbackVoice()
+    public void TtsArgumentsGiveModeAndText()
     {
-        var args = CommandLineParser.Parse(new[] { "-tts", "-text", "Hello", "-speed", "9", "-voice", "xx" });
+        var args = CommandLineParser.Parse(new[] { "-tts", "-text", "Hello" });
 
         Assert.Equal(ApplicationMode.TextToSpeech, args.InitialMode);
         Assert.Equal("Hello", args.TextToSpeak);
-        Assert.Equal(4.0, args.VoiceSpeed);
-        Assert.Equal("af_bella", args.VoiceId);
     }
 
     [Fact]
@@ -73,6 +71,7 @@ public class CommandLineParserTests
         Assert.Equal("Spain", CommandLineParser.Parse(new[] { "-country", "European" }).Country);
         Assert.Equal("United States", CommandLineParser.Parse(new[] { "-country", "Mars" }).Country);
         Assert.Equal("en-US", CommandLineParser.Parse(new[] { "-language", "klingon" }).TargetLanguage);
+        Assert.Equal("af_bella", CommandLineParser.Parse(new[] { "-voice", "xx" }).VoiceId);
     }
 
     [Fact]

@@ -686,6 +686,7 @@ namespace SoldaRia
                         await Task.Delay(500); // Give UI time to fully initialize
                         await Dispatcher.BeginInvoke(async () =>
                         {
+                            SpeechToTextControl.SetCurrentFile(_commandLineArgs.AudioFilePath);
                             _viewModel.SetApplicationState(ApplicationState.FileLoaded, Path.GetFileName(_commandLineArgs.AudioFilePath));
                             await _viewModel.StartProcessingAsync(_commandLineArgs.AudioFilePath);
                         });

@@ -77,8 +77,9 @@ public sealed class TextToSpeechGrpcTests : IClassFixture<TtsServerFixture>
             ElevenLabsVoiceId = "voice-rachel"
         };
 
-        // The stand-in's account is on the pro tier, so the best format is 44.1 kHz WAV.
-        AssertWav(await SynthesizeAsync(request), 44100);
+        // The stand-in's account is on the free tier, so the best format is 128 kbps MP3 at 44.1 kHz.
+        var mp3 = NAudio.Wave.Mp3Frame.LoadFromStream(new MemoryStream(await SynthesizeAsync(request)));
+        Assert.Equal((44100, 128000), (mp3.SampleRate, mp3.BitRate));
 
         request.OutputFormat = "wav_16000";
         AssertWav(await SynthesizeAsync(request), 16000);
@@ -95,7 +96,7 @@ public sealed class TextToSpeechGrpcTests : IClassFixture<TtsServerFixture>
 
         Assert.True(catalog.IsValid);
         Assert.Equal("Local", catalog.AccountName);
-        Assert.Equal("pro", catalog.SubscriptionName);
+        Assert.Equal("free", catalog.SubscriptionName);
         Assert.Equal(5, catalog.Voices.Count);
         var lea = catalog.Voices.Single(voice => voice.VoiceId == "voice-lea");
         Assert.Equal("Female", lea.Gender);

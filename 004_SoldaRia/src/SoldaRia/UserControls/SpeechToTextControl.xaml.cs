@@ -16,6 +16,11 @@ namespace SoldaRia.UserControls
     {
         private string? _currentFilePath = null;
 
+        /// <summary>
+        /// Makes a file given outside the Open button (the command line's -file) the panel's file
+        /// </summary>
+        public void SetCurrentFile(string filePath) => _currentFilePath = filePath;
+
         public SpeechToTextControl()
         {
             InitializeComponent();

@@ -444,7 +444,6 @@ namespace SoldaRia.ViewModels
         /// </summary>
         private void OnProcessingStatusChanged(ProcessingStatus status)
         {
-            ProcessingStatusChanged?.Invoke(status);
             OnPropertyChanged(nameof(CurrentProcessingStatus));
             
             // Update application state based on processing status
@@ -471,6 +470,9 @@ namespace SoldaRia.ViewModels
                 };
                 _stateService.SetErrorState(errorInfo);
             }
+
+            // Raised after the state, so the panel's Translate button stays as the completion shows it
+            ProcessingStatusChanged?.Invoke(status);
         }
         
         /// <summary>
@@ -508,7 +510,7 @@ namespace SoldaRia.ViewModels
         /// <summary>
         /// Generates SRT content from timestamped words using a greedy subtitle-segmentation algorithm
         /// </summary>
-        private string GenerateSrtFromWords(IList<WordResult> words, string transcribedText)
+        internal string GenerateSrtFromWords(IList<WordResult> words, string transcribedText)
         {
             if (words.Count == 0)
             {
@@ -536,7 +538,7 @@ namespace SoldaRia.ViewModels
                 
                 srtContent.AppendLine(counter.ToString());
                 srtContent.AppendLine($"{FormatSrtTime(startTime)} --> {FormatSrtTime(endTime)}");
-                srtContent.AppendLine(string.Join("", buffer.Select(id => id.Word)).Trim());
+                srtContent.AppendLine(string.Join(" ", buffer.Select(id => id.Word)).Trim());
                 srtContent.AppendLine();
                 
                 counter++;
