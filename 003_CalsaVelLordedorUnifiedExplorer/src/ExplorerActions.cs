@@ -13,7 +13,8 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
 
         /// <summary>
         /// Copies the folder's files into the target, creating it; with recursive set, its subfolders
-        /// too. An existing target file throws.
+        /// too. What it copies is listed before anything is made, so a target inside the folder is
+        /// copied once. An existing target file throws.
         /// </summary>
         public static void CopyDirectory(string sourceDir, string targetDir, bool recursive)
         {
@@ -23,18 +24,19 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
                 throw new DirectoryNotFoundException(sourceDir);
             }
 
+            var depth = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var folders = recursive ? source.GetDirectories("*", depth) : new DirectoryInfo[0];
+            var files = source.GetFiles("*", depth);
+
             Directory.CreateDirectory(targetDir);
-            foreach (var file in source.GetFiles())
+            foreach (var folder in folders)
             {
-                file.CopyTo(Path.Combine(targetDir, file.Name));
+                Directory.CreateDirectory(Path.Combine(targetDir, Path.GetRelativePath(source.FullName, folder.FullName)));
             }
 
-            if (recursive)
+            foreach (var file in files)
             {
-                foreach (var subDir in source.GetDirectories())
-                {
-                    CopyDirectory(subDir.FullName, Path.Combine(targetDir, subDir.Name), true);
-                }
+                file.CopyTo(Path.Combine(targetDir, Path.GetRelativePath(source.FullName, file.FullName)));
             }
         }
     }

@@ -53,6 +53,21 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
         /// </summary>
         public object ButtonsContext => Buttons != null ? Impl : null;
         public IExplorerItemIcon ItemIcon => Impl.ItemIcon;
+
+        /// <summary>
+        /// The item's location, format and media info, a line each, for the row's tool tip; asked
+        /// when it opens. Null when the item tells none of them.
+        /// </summary>
+        public string MediaInfoText
+        {
+            get
+            {
+                var info = Impl.RequestMediaInfo();
+                var lines = new[] { Impl.Location, Impl.FileFormat, info == null ? null : $"{info.FileSize:N0} bytes, created {info.Created:g}" };
+                var text = string.Join(Environment.NewLine, lines.Where(line => !string.IsNullOrEmpty(line)));
+                return text.Length > 0 ? text : null;
+            }
+        }
         public DataTemplate XamlIcon => ItemIcon?.GetXamlIcon();
 
         /// <summary>

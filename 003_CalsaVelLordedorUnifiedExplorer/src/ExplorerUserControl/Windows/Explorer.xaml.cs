@@ -63,6 +63,18 @@ namespace ExplorerUserControl.Windows
             }
         }
 
+        /// <summary>
+        /// The row's tool tip is its item's media info, asked as it opens; an item that tells none
+        /// shows no tool tip (the empty placeholder keeps the event coming).
+        /// </summary>
+        private void Item_ToolTipOpening(object sender, ToolTipEventArgs e)
+        {
+            var row = (FrameworkElement)sender;
+            var text = (row.DataContext as ExplorerItem)?.MediaInfoText;
+            row.ToolTip = text ?? string.Empty;
+            e.Handled = text == null;
+        }
+
         private ContextMenuEventArgs _menuOpening;
 
         /// <summary>
