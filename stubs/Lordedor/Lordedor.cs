@@ -75,11 +75,11 @@ namespace CalsaVel.Lordedor
         }
 
         /// <summary>
-        /// The edition this host runs as: the full one.
+        /// The edition this host runs as: the restricted one, like its other licence answers.
         /// </summary>
         public AppGrade AppGrade
         {
-            get { return AppGrade.Pro; }
+            get { return AppGrade.VMSPE; }
         }
 
         /// <summary>
@@ -215,15 +215,6 @@ namespace CalsaVel.Lordedor
         public void OnAppInitialized()
         {
             AppInitialized?.Invoke(this, EventArgs.Empty);
-        }
-
-        /// <summary>
-        /// Closes the open project and starts an empty one.
-        /// </summary>
-        public void CloseProject()
-        {
-            Project = new Project(this);
-            ProjectClosed?.Invoke(this, EventArgs.Empty);
         }
 
         public Project CreateEmptyProject()

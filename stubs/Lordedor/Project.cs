@@ -100,13 +100,6 @@ namespace CalsaVel.Lordedor
             return track;
         }
 
-        public VideoTrack AddVideoTrack()
-        {
-            var track = new VideoTrack(this, Tracks.Count, null);
-            Tracks.Add(track);
-            return track;
-        }
-
         internal void AddUndoStep(UndoStep step)
         {
             _undoSteps.Add(step);

@@ -160,8 +160,15 @@ namespace CalsaVel.Lordedor
             Lordedor.Current?.LogEvent("About " + Name);
         }
 
+        /// <summary>
+        /// Adds one of the host's own templates. Its GUID is fixed across starts (the renderer's,
+        /// with the template's number in the first byte), so kept references find it again.
+        /// </summary>
         internal RenderTemplate AddTemplate(RenderTemplate template)
         {
+            var id = ClassID.ToByteArray();
+            id[0] = (byte)(Templates.Count + 1);
+            template.TemplateGuid = new Guid(id);
             template.Renderer = this;
             Templates.Add(template);
             return template;

@@ -79,13 +79,6 @@ namespace CalsaVel.Lordedor
         {
             get { return MediaType.Video; }
         }
-
-        public VideoEvent AddVideoEvent(Timecode start, Timecode length)
-        {
-            var videoEvent = new VideoEvent(start, length);
-            Events.Add(videoEvent);
-            return videoEvent;
-        }
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using CalsaVel.Lordedor.RenderDialog;
+using CalsaVel.Lordedor.RenderDialog.LordedorWrapper;
 using Xunit;
 using Host = CalsaVel.Lordedor;
 
@@ -105,13 +106,49 @@ public sealed class RenderSettingsTests : System.IDisposable
     }
 
     [Fact]
-    public void ValidateAcceptsADemoTemplateIntoAnExistingFolder()
+    public void ValidateAcceptsADemoTemplateAndRefusesOneAboveTheDemoLimits()
     {
         _host.Project.RenderPath = _host.Root;
-        RenderSettings settings = CreateSettings();
-        settings.RenderTemplateItem = _host.Item("1080p 29.97 fps");
+        _host.Project.AddAudioTrack().AddAudioEvent(new Host.Timecode(0), Host.Timecode.FromSeconds(10));
+        var host = new DialogRecorder(_host.Lordedor);
+        var settings = new RenderSettings(host, new RenderDialogSettings());
 
-        Assert.True(_host.Lordedor.IsDemoMode);
+        settings.RenderTemplateItem = _host.Item("1080p 29.97 fps");
+        Assert.True(host.IsDemoMode);
         Assert.True(settings.Validate());
+
+        settings.RenderTemplateItem = _host.Item("2160p 29.97 fps");
+        Assert.False(settings.Validate());
+        Assert.Equal(new[] { CalsaVel.Lordedor.RenderDialog.Localization.ErrorDialog.DemoRestriction.Caption }, host.Captions);
+    }
+
+    /// <summary>
+    /// The host as the module joins it, with its information dialog (WinForms, which can't run
+    /// here) recorded instead of shown.
+    /// </summary>
+    private sealed class DialogRecorder(ILordedor host) : ILordedor
+    {
+        public List<string> Captions { get; } = new();
+        public IProject Project => host.Project;
+        public Host.Renderers Renderers => host.Renderers;
+        public int MaxNumberOfRecentDirectories => host.MaxNumberOfRecentDirectories;
+        public bool IsDemoMode => host.IsDemoMode;
+        public bool HasLoopRegion => host.HasLoopRegion;
+        public double LoopRegionLength => host.LoopRegionLength;
+        public bool HasAutoReframeFx() => host.HasAutoReframeFx();
+        public void ApplyAutoReframe(int width, int height) => host.ApplyAutoReframe(width, height);
+        public void BeginRender(Host.RenderArgs renderArgs) => host.BeginRender(renderArgs);
+
+        public event System.EventHandler<Host.RenderStatusEventArgs> RenderFinished
+        {
+            add => host.RenderFinished += value;
+            remove => host.RenderFinished -= value;
+        }
+
+        public bool OpenInfoDialog(string caption, string message, bool showCancel, bool yesNo)
+        {
+            Captions.Add(caption);
+            return true;
+        }
     }
 }

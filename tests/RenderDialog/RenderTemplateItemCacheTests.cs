@@ -89,4 +89,24 @@ public sealed class RenderTemplateItemCacheTests : System.IDisposable
         Assert.Equal(2u, wav.Channels);
         Assert.False(wav.IsMultiStreamAudio);
     }
+
+    [Fact]
+    public void AFavouriteTemplateIsStillOneWhenTheHostStartsAgain()
+    {
+        _host.Item("720p 25 fps").IsFavorite = true;
+        try
+        {
+            var restarted = new CalsaVel.Lordedor.RenderDialog.LordedorWrapper.LordedorAdapter(new Host.Lordedor(_host.Root));
+            Dictionary<string, IRenderTemplateItem> items = restarted.Renderers
+                .SelectMany(renderer => renderer.Templates.Select(template => new RenderTemplateItemCache(restarted.Project).RequestFor(renderer, template)))
+                .ToDictionary(item => item.Title);
+
+            Assert.True(items["720p 25 fps"].IsFavorite);
+            Assert.False(items["1080p 29.97 fps"].IsFavorite);
+        }
+        finally
+        {
+            _host.Item("720p 25 fps").IsFavorite = false;
+        }
+    }
 }

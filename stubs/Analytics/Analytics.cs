@@ -1,6 +1,6 @@
 /*
- * Usage events of the text-based editing module. The maker's analytics service is not part of
- * this product, so each event is written to the module's log instead.
+ * Stand-in for the maker's analytics service, compiled into the text-based editing module: its
+ * usage events are written to the module's log instead.
  */
 using log4net;
 
