@@ -182,27 +182,7 @@ namespace ElevenLabsServer
         /// </summary>
         private static short[] Espeak(string text, string language, out int sampleRate)
         {
-            var startInfo = new ProcessStartInfo("espeak-ng")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false
-            };
-            foreach (var argument in new[] { "-v", language, "--stdout", "--stdin" })
-                startInfo.ArgumentList.Add(argument);
-
-            byte[] wav;
-            using (var process = Process.Start(startInfo))
-            {
-                process.StandardInput.Write(text);
-                process.StandardInput.Close();
-                using (var buffer = new MemoryStream())
-                {
-                    process.StandardOutput.BaseStream.CopyTo(buffer);
-                    wav = buffer.ToArray();
-                }
-                process.WaitForExit();
-            }
+            var wav = Pipe("espeak-ng", Encoding.UTF8.GetBytes(text), "-v", language, "--stdout", "--stdin");
 
             // Walk the RIFF chunks: "fmt " holds the rate, "data" the samples (its size may be unset on a pipe).
             sampleRate = 22050;
@@ -247,14 +227,23 @@ namespace ElevenLabsServer
         private static byte[] Mp3(byte[] pcm, int sampleRate, int bitRate)
         {
             var kiloHertz = (sampleRate / 1000.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var startInfo = new ProcessStartInfo("lame")
+            return Pipe("lame", pcm, "--quiet", "-r", "-s", kiloHertz, "--bitwidth", "16", "--signed", "--little-endian",
+                "-m", "m", "-b", bitRate.ToString(), "--resample", kiloHertz, "-", "-");
+        }
+
+        /// <summary>
+        /// Runs a program with the input on its standard input and returns what it writes to its
+        /// standard output.
+        /// </summary>
+        private static byte[] Pipe(string program, byte[] input, params string[] arguments)
+        {
+            var startInfo = new ProcessStartInfo(program)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 UseShellExecute = false
             };
-            foreach (var argument in new[] { "--quiet", "-r", "-s", kiloHertz, "--bitwidth", "16", "--signed", "--little-endian",
-                         "-m", "m", "-b", bitRate.ToString(), "--resample", kiloHertz, "-", "-" })
+            foreach (var argument in arguments)
                 startInfo.ArgumentList.Add(argument);
 
             using (var process = Process.Start(startInfo))
@@ -262,7 +251,7 @@ namespace ElevenLabsServer
             {
                 var writing = Task.Run(() =>
                 {
-                    process.StandardInput.BaseStream.Write(pcm, 0, pcm.Length);
+                    process.StandardInput.BaseStream.Write(input, 0, input.Length);
                     process.StandardInput.Close();
                 });
                 process.StandardOutput.BaseStream.CopyTo(buffer);

@@ -14,9 +14,9 @@ public sealed class RenderTemplateItemCacheTests : System.IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    private Dictionary<string, IRenderTemplateItem> BuildAll(RenderTemplateItemCache cache)
+    private static Dictionary<string, IRenderTemplateItem> BuildAll(RenderTemplateItemCache cache, Host.Renderers renderers)
     {
-        return _host.App.Renderers
+        return renderers
             .SelectMany(renderer => renderer.Templates.Select(template => cache.RequestFor(renderer, template)))
             .ToDictionary(item => item.Title);
     }
@@ -28,7 +28,7 @@ public sealed class RenderTemplateItemCacheTests : System.IDisposable
         var created = new List<IRenderTemplateItem>();
         cache.ItemCreated += created.Add;
 
-        Dictionary<string, IRenderTemplateItem> items = BuildAll(cache);
+        Dictionary<string, IRenderTemplateItem> items = BuildAll(cache, _host.App.Renderers);
         Assert.Equal(8, created.Count);
         Host.RenderTemplate template = items["720p 25 fps"].RenderTemplate;
         Assert.Same(items["720p 25 fps"], cache.RequestFor(template.Renderer, template));
@@ -61,7 +61,7 @@ public sealed class RenderTemplateItemCacheTests : System.IDisposable
     [Fact]
     public void ItemsLeaveOutThePropertiesTheirRendererOrTemplateLacks()
     {
-        Dictionary<string, IRenderTemplateItem> items = BuildAll(new RenderTemplateItemCache(_host.Lordedor.Project));
+        Dictionary<string, IRenderTemplateItem> items = BuildAll(new RenderTemplateItemCache(_host.Lordedor.Project), _host.App.Renderers);
 
         IRenderTemplateItem mp4 = items["720p 25 fps"];
         Assert.Equal("mp4", mp4.Container);
@@ -97,9 +97,7 @@ public sealed class RenderTemplateItemCacheTests : System.IDisposable
         try
         {
             var restarted = new CalsaVel.Lordedor.RenderDialog.LordedorWrapper.LordedorAdapter(new Host.Lordedor(_host.Root));
-            Dictionary<string, IRenderTemplateItem> items = restarted.Renderers
-                .SelectMany(renderer => renderer.Templates.Select(template => new RenderTemplateItemCache(restarted.Project).RequestFor(renderer, template)))
-                .ToDictionary(item => item.Title);
+            Dictionary<string, IRenderTemplateItem> items = BuildAll(new RenderTemplateItemCache(restarted.Project), restarted.Renderers);
 
             Assert.True(items["720p 25 fps"].IsFavorite);
             Assert.False(items["1080p 29.97 fps"].IsFavorite);
