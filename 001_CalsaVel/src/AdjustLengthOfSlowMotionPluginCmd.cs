@@ -106,10 +106,8 @@ public class AdjustLengthOfSlowMotionPluginCmd {
                     var eventLengthMS = getLengthFromEvent(timeWarpFx, selectedEvent);
                     if(slowMotionParameter.IsAnimated) {
                         for(int i = 0; i < selectedEvent.Length.FrameCount; i++) {
-                            // Steps the edit cursor through every frame of the event and leaves it
-                            // on the last one.
-                            myLordedor.Cursor = selectedEvent.Start + Timecode.FromFrames(i);
-                            slowMotionLengthMS += slowMotionParameter.Value;
+                            // Samples the ratio at every frame of the event.
+                            slowMotionLengthMS += slowMotionParameter.GetValueAtTime(Timecode.FromFrames(i));
                         }
                         // Divides by the average of the sampled ratios.
                         slowMotionLengthMS = eventLengthMS.ToMilliseconds() / (slowMotionLengthMS / selectedEvent.Length.FrameCount);
