@@ -428,8 +428,8 @@ namespace CalsaVel.Lordedor.LordedorUtilities
 
         /// <summary>
         /// Only Checked is wired, so unchecking from here does not re-enter the handler. Confirming
-        /// clears the three interval checkboxes, leaving real-time as the only interval; declining
-        /// reverts the check.
+        /// clears the three interval checkboxes and real-time autosave, leaving real-time as the
+        /// only interval; declining reverts the check.
         /// </summary>
         private void m_realTimeBackupsButton_Checked(object sender, RoutedEventArgs e)
         {
@@ -445,6 +445,7 @@ namespace CalsaVel.Lordedor.LordedorUtilities
                 m_minuteBackupsButton.IsChecked = false;
                 m_hourBackupsButton.IsChecked = false;
                 m_dailyBackupsButton.IsChecked = false;
+                m_realTimeAutoSave.IsChecked = false;
             }
         }
 
