@@ -81,7 +81,7 @@ namespace CalsaVel.Lordedor.LordedorUtilities
         /// </summary>
         private void CheckValue()
         {
-            if (NumValue > MaxValue)
+            if (NumValue > MaxValue && MaxValue >= MinValue)
                 NumValue = MaxValue;
             else if (NumValue < MinValue)
                 NumValue = MinValue;
