@@ -526,7 +526,7 @@ namespace CalsaVel.Lordedor.Ai
             int count = InputTextBox.Text.Length;
             CharacterCountLabel.Content = string.Format("{0} / {1}", count, 5000);
             
-            StartButton.IsEnabled = (count > 2);
+            StartButton.IsEnabled = (count > 2) && _cancellationTokenSource == null;
             if (count > 5000)
             {
                 StartButton.IsEnabled = false;
