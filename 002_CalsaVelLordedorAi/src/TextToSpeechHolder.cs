@@ -69,7 +69,10 @@ public class TextToSpeechHolder : ICustomCommandModule
 
     ~TextToSpeechHolder()
     {
-        _ttsView?.Dispose();
+        var view = _ttsView;
+        _ttsView = null;
+        if (view != null)
+            System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => view.Dispose());
     }
 
 
