@@ -46,6 +46,7 @@ public class TtsCmd
     private FileStream? _audioFile;
     private SoundPlayer? _soundPlayer;
     private System.Timers.Timer? _playbackTimer;
+    private readonly object _playbackLock = new object();
     /// <summary>
     /// Start time of playback and the length of the audio; the timer tick compares the two to
     /// compute progress and detect the end.
@@ -299,6 +300,7 @@ public class TtsCmd
             return;
         }
 
+        lock (_playbackLock)
         try
         {
             // Calling this again restarts playback from the beginning, after the previous player
@@ -340,14 +342,24 @@ public class TtsCmd
     {
         // Progress is estimated from wall-clock time since Play was called, not read from the
         // player.
-        double elapsedSeconds = (DateTime.Now - _playbackStartTime).TotalSeconds;
+        double elapsedSeconds;
+        bool completed;
+        lock (_playbackLock)
+        {
+            // Ticks from a timer that is no longer the current one are ignored.
+            if (!ReferenceEquals(sender, _playbackTimer))
+                return;
+            elapsedSeconds = (DateTime.Now - _playbackStartTime).TotalSeconds;
+            completed = elapsedSeconds >= _audioDurationSeconds;
+            if (completed)
+                StopPlayback();
+        }
 
         // Once the elapsed time reaches the computed duration, the timer and player are stopped
-        // and completion is raised once, because the timer is then disposed.
-        if (elapsedSeconds >= _audioDurationSeconds)
+        // and completion is raised once, because later ticks no longer match the current timer.
+        if (completed)
         {
             // Playback completed
-            StopPlayback();
             PlaybackCompleted?.Invoke(this, EventArgs.Empty);
         }
         else
@@ -371,6 +383,7 @@ public class TtsCmd
     {
         // Can be called at any time, even if nothing is playing; errors while stopping are only
         // logged.
+        lock (_playbackLock)
         try
         {
             // Stop the timer
@@ -429,6 +442,8 @@ public class TtsCmd
         catch (Exception ex)
         {
              _lordedor?.LogEvent( "TTS Write Error: " + ex.Message );
+             _audioFile?.Dispose();
+             _audioFile = null;
         }
         return false;
     }
@@ -646,8 +661,8 @@ public class TtsCmd
     internal Media? AddVoiceToProject()
     {
 
-        // _audioFile is cleared only by a new synthesis or by Dispose, so repeated inserts of the
-        // same audio reuse the file already written.
+        // _audioFile is cleared only by a new synthesis, a failed write or Dispose, so repeated
+        // inserts of the same audio reuse the file already written.
         if (_audioFile == null)
         {
             // If not already, write the audio file to disk.
