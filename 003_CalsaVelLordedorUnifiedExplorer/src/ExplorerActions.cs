@@ -1,6 +1,6 @@
 /*
  * Disk actions of the explorer that the file-system library has no call for, and the item that
- * Copy or Cut put aside for the next Paste.
+ * Copy or Cut put aside for the next Paste, and the way a failed disk action is told to the user.
  */
 using System.IO;
 
@@ -10,6 +10,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer
     {
         public static ExplorerItem ClipboardItem { get; set; }
         public static bool ClipboardIsMove { get; set; }
+        public static System.Action<string> ShowError { get; set; } = message => System.Windows.MessageBox.Show(message);
 
         /// <summary>
         /// Copies the folder's files into the target, creating it; with recursive set, its subfolders

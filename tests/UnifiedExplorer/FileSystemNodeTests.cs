@@ -97,11 +97,14 @@ public class FileSystemNodeTests : IDisposable
         var file = Wrap(CreateFile("a.mp4", "new"));
         File.WriteAllText(Into(folder, "a.mp4"), "old");
         int finished = 0;
+        var errors = new List<string>();
+        ExplorerActions.ShowError = errors.Add;
 
         folder.Copy(Wrap(sub), () => finished++);
         folder.Copy(file, () => finished++);
 
         Assert.Equal(2, finished);
+        Assert.Contains("a.mp4", Assert.Single(errors));
         Assert.Equal("deep", File.ReadAllText(Path.Combine(Into(folder, "sub"), "deeper", "d.mp4")));
         Assert.True(File.Exists(Path.Combine(sub, "deeper", "d.mp4")));
         Assert.Equal("old", File.ReadAllText(Into(folder, "a.mp4")));

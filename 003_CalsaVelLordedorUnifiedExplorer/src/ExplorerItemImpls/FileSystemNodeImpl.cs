@@ -301,9 +301,12 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.ExplorerItemImpls
                     System.IO.File.Move(sourcePath, dst_Path);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ExplorerActions.ShowError(ex.Message);
+            }
 
-            // Any exception, such as an existing target, is swallowed and onFinished still runs.
+            // Any exception, such as an existing target, is shown to the user and onFinished still runs.
             onFinished();
         }
 
@@ -323,11 +326,14 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.ExplorerItemImpls
                 else
                 {
                     // File.Copy is called without overwrite, so an existing target throws, the
-                    // exception is swallowed and the target stays as it was.
+                    // exception is shown to the user and the target stays as it was.
                     System.IO.File.Copy(sourcePath, dst_Path);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ExplorerActions.ShowError(ex.Message);
+            }
 
             onFinished();
         }
@@ -483,7 +489,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.ExplorerItemImpls
             try
             {
                 var sourcePath = source.Location;
-                // Copying onto the root uses the same target-path rule and exception swallowing as
+                // Copying onto the root uses the same target-path rule and error reporting as
                 // FileSystemNode.Copy.
                 var dst_Path = ((IExplorerItemImpl)this).Location + @"\" + source.PathPartName;
 
@@ -498,7 +504,10 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.ExplorerItemImpls
                     System.IO.File.Copy(sourcePath, dst_Path);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ExplorerActions.ShowError(ex.Message);
+            }
 
             onFinished();
         }
