@@ -225,12 +225,21 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
             // due to copying between drives being disallowed)
 
             // check describes file system to which we need to move (targetDir describes target device)
-            System.IO.DriveInfo sourceDriveInfo = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(sourceDir));
-            System.IO.DriveInfo targetDriveInfo = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(targetDir));
+            Func<string, string, bool> moveFileImpl;
+            try
+            {
+                System.IO.DriveInfo sourceDriveInfo = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(sourceDir));
+                System.IO.DriveInfo targetDriveInfo = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(targetDir));
 
-            // Drive roots are compared by name: C:\ and D:\ select copy-and-delete, while two
-            // folders on C:\ use a plain move.
-            Func<string, string, bool> moveFileImpl = targetDriveInfo.Name == sourceDriveInfo.Name ? MoveFileByMove : (Func<string, string, bool>)MoveFileByCopyAndDelete;
+                // Drive roots are compared by name: C:\ and D:\ select copy-and-delete, while two
+                // folders on C:\ use a plain move.
+                moveFileImpl = targetDriveInfo.Name == sourceDriveInfo.Name ? MoveFileByMove : (Func<string, string, bool>)MoveFileByCopyAndDelete;
+            }
+            catch (ArgumentException)
+            {
+                // Roots that are not drive letters, such as network shares, use copy-and-delete.
+                moveFileImpl = MoveFileByCopyAndDelete;
+            }
 
             // Only the three managed subfolders are moved; anything else in the old directory
             // stays there.
