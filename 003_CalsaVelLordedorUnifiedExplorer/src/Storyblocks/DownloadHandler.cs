@@ -22,8 +22,8 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
         }
 
         /// <summary>
-        /// FileDownloader sets this first to the whole download and, once the response arrives,
-        /// replaces it with the stream copy task.
+        /// FileDownloader sets this to the whole download, which ends after the finished file is
+        /// renamed into place.
         /// </summary>
         public Task DownloadTask { get; set ; }
 

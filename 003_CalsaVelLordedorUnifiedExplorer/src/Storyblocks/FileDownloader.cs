@@ -94,8 +94,6 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
                             // once the handler's token is cancelled.
                             var copyTask = responseStream.CopyToAsync(fileStream, 81920, cancellationToken);
 
-                            downloadHandler.DownloadTask = copyTask;
-
                             try
                             {
                                 // Polls every 100 ms and publishes the file position as BytesRead;
