@@ -2,7 +2,7 @@
  * Supplies an explorer item's images: a packaged default bitmap, a XAML template, and, when a
  * thumbnail URL is set, a downloaded thumbnail that replaces the default. The large-icon loader
  * reports through its callback up to twice, first with the default and then with the decoded
- * thumbnail. The result is cached in a field guarded by a lock.
+ * thumbnail. The thumbnail is cached in a field guarded by a lock.
  */
 using System;
 using System.Windows;
@@ -22,6 +22,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
         private readonly System.Windows.Media.Imaging.BitmapSizeOptions _thumbnailSize = System.Windows.Media.Imaging.BitmapSizeOptions.FromWidthAndHeight(256, 144);
         private System.Windows.Media.Imaging.BitmapSource _bitmapSource;
         private object _bitmapSourceLock = new object();
+        private static readonly HttpClient SharedHttpClient = new HttpClient();
 
         public Icon(DataTemplate xamlIcon, string icon, string thumbnailUrl)
         {
@@ -59,8 +60,8 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
             }
             // Delivering the default before the awaited download lets the item show an image while
             // the thumbnail is still loading.
-            _bitmapSource = ((IExplorerItemIcon)this).GetDefaultIconLarge();
-            completed(_bitmapSource);
+            var defaultIcon = ((IExplorerItemIcon)this).GetDefaultIconLarge();
+            completed(defaultIcon);
 
             if (!string.IsNullOrEmpty(_thumbnailUrl))
             {
@@ -68,8 +69,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
                 // the last image delivered.
                 try
                 {
-                    var httpClient = new HttpClient();
-                    using (var stream = await httpClient.GetStreamAsync(_thumbnailUrl))
+                    using (var stream = await SharedHttpClient.GetStreamAsync(_thumbnailUrl))
                     {
                         // The stream is decoded with System.Drawing and converted to a WPF
                         // BitmapSource through a GDI bitmap handle.
