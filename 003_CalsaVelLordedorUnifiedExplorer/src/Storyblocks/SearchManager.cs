@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using CalsaVel.Lordedor;
 using CalsaVel.Lordedor.Storyblocks.Request;
+using CalsaVel.Lordedor.LordedorUtilities;
 using System.Collections.Generic;
 
 namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
@@ -181,7 +182,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
         /// <summary>
         /// Subscribes to the response handler's events, then awaits Evaluate. result holds the
         /// response only if OnSuccess ran by then and stays null after an error, which the base
-        /// class treats as zero results.
+        /// class treats as zero results; the error's message is shown to the user.
         /// </summary>
         protected override async Task<VideoSearchResponse> ExecuteSearchImpl(VideoSearch request)
         {
@@ -199,7 +200,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
             {
                 _config.Dispatcher.InvokeAsync(delegate()
                 {
-                    // Nothing to do here
+                    InformationDialog.ShowDialogOk(Localization.Storyblocks.Title, response.Message);
                 });
             };
             await responseHandler.Evaluate();
@@ -231,7 +232,7 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
             {
                 _config.Dispatcher.InvokeAsync(delegate()
                 {
-                    // Nothing to do here
+                    InformationDialog.ShowDialogOk(Localization.Storyblocks.Title, response.Message);
                 });
             };
             await responseHandler.Evaluate();
