@@ -54,10 +54,14 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
 
             response.OnError += (error) =>
             {
+                lock (_downloadUrlsLock)
+                {
+                    _downloadUrlsTask = null;
+                }
             };
 
-            // Only a successful response stores a map; after an error the cached task is reused
-            // and no new request is made.
+            // Only a successful response stores a map; after an error the cached task is dropped,
+            // so the next lookup asks again.
             response.OnSuccess += (downloadResponse) =>
             {
                 _downloadUrls = downloadResponse;

@@ -55,10 +55,14 @@ namespace CalsaVel.Lordedor.UnifiedExplorer.Storyblocks
 
             response.OnError += (error) =>
             {
+                lock (_downloadUrlsLock)
+                {
+                    _downloadUrlsTask = null;
+                }
             };
 
-            // Stores the response's map for GetDownloadUrl; on error nothing is stored, so lookups
-            // return null.
+            // Stores the response's map for GetDownloadUrl; on error nothing is stored, so that
+            // lookup returns null and the next one asks again.
             response.OnSuccess += (downloadResponse) =>
             {
                 _downloadUrls = downloadResponse;
