@@ -20,9 +20,9 @@ public sealed class VoiceInfo
         IReadOnlyList<string>? supportedModelIds = null,
         IReadOnlyList<VoiceLanguageSupport>? verifiedLanguages = null)
     {
-        ArgumentNullException.ThrowIfNull(labels);
-        ArgumentNullException.ThrowIfNull(supportedModelIds);
-        ArgumentNullException.ThrowIfNull(verifiedLanguages);
+        labels ??= new Dictionary<string, string>();
+        supportedModelIds ??= Array.Empty<string>();
+        verifiedLanguages ??= Array.Empty<VoiceLanguageSupport>();
 
         VoiceId = string.IsNullOrWhiteSpace(voiceId) ? throw new ArgumentException("Voice ID is required.", nameof(voiceId)) : voiceId.Trim();
         Name = string.IsNullOrWhiteSpace(name) ? VoiceId : name.Trim();
