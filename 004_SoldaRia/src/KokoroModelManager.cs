@@ -139,7 +139,7 @@ public static class KokoroModelManager
             var data = await http.GetByteArrayAsync(mit_url);
             await File.WriteAllBytesAsync(filePath, data, default);
             filePath = Path.Combine(targetFolder, "README.md");
-            data = await http.GetByteArrayAsync(mit_url);
+            data = await http.GetByteArrayAsync("https://huggingface.co/VelvoVex/Kokoro_TTS_ONNX_Fork/resolve/main/README.md");
             await File.WriteAllBytesAsync(filePath, data, default);
 
             var status = new DownloadStatus(ProgressPercent: 100, Complete: true);
