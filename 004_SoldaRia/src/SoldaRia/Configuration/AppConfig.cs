@@ -115,6 +115,11 @@ namespace SoldaRia.Configuration;
                 {
                     // If config loading fails, use defaults
                 }
+                finally
+                {
+                    _configDoc?.Dispose();
+                    _configDoc = null;
+                }
             }
             
             // Load from environment variables (override appsettings.json)
