@@ -11,7 +11,7 @@ namespace SoldaRia.DebugHelper;
         public static bool TestEmbeddedIcon(string iconFileName)
         {
             var assembly = Assembly.GetExecutingAssembly();
-            var resourceName = $"LORDEDOR_TrayApp.Icons.{iconFileName}";
+            var resourceName = $"SoldaRia.Icons.{iconFileName}";
 
             using var stream = assembly.GetManifestResourceStream(resourceName);
             return stream != null;
