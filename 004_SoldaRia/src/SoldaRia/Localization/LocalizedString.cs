@@ -30,7 +30,7 @@ namespace SoldaRia.Localization;
 
             // In Runtime: Initialize with current culture
             UpdateValue(LocalizationManager.CurrentCulture ?? CultureInfo.CurrentUICulture);
-            LocalizationManager.CultureChanged += OnCultureChanged;
+            LocalizationManager.CultureChanged += new CultureListener(this).OnCultureChanged;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -60,5 +60,30 @@ namespace SoldaRia.Localization;
         protected void OnPropertyChanged([CallerMemberName] string name = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+
+        /// <summary>
+        /// Forwards culture changes to a weakly held string so it can be collected.
+        /// </summary>
+        private sealed class CultureListener
+        {
+            private readonly WeakReference<LocalizedString> _target;
+
+            public CultureListener(LocalizedString target)
+            {
+                _target = new WeakReference<LocalizedString>(target);
+            }
+
+            public void OnCultureChanged(object sender, EventArgs e)
+            {
+                if (_target.TryGetTarget(out var target))
+                {
+                    target.OnCultureChanged(sender, e);
+                }
+                else
+                {
+                    LocalizationManager.CultureChanged -= OnCultureChanged;
+                }
+            }
         }
     }
