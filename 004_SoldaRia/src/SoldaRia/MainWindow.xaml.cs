@@ -48,6 +48,11 @@ namespace SoldaRia
         /// </summary>
         private readonly CommandLineArgs _commandLineArgs;
 
+        /// <summary>
+        /// Logger factory used by the gRPC server manager
+        /// </summary>
+        private ILoggerFactory? _loggerFactory;
+
         #endregion
 
         #region Helper Methods
@@ -287,6 +292,7 @@ namespace SoldaRia
                 _grpcServerManager?.Dispose();
                 _viewModel?.Dispose();
                 _trayIconManager?.Dispose();
+                _loggerFactory?.Dispose();
             }
         }
 
@@ -340,12 +346,15 @@ namespace SoldaRia
                     if (completedTask == timeoutTask)
                     {
                         // If timeout occurs, try synchronous stop in background
+                        var manager = _grpcServerManager;
+                        _grpcServerManager = null;
                         _ = Task.Run(() =>
                         {
-                            try { _grpcServerManager.StopServerAsync().GetAwaiter().GetResult(); }
+                            try { manager.StopServerAsync().GetAwaiter().GetResult(); }
                             catch (Exception ex) 
                             { 
                             }
+                            finally { manager.Dispose(); }
                         });
                     }
                     else
@@ -376,6 +385,13 @@ namespace SoldaRia
                 try
                 {
                     _trayIconManager.Dispose();
+                }
+                catch (Exception ex)
+                {
+                }
+                try
+                {
+                    _loggerFactory?.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -472,12 +488,12 @@ namespace SoldaRia
             try
             {
                 // Create logger factory
-                var loggerFactory = LoggerFactory.Create(builder =>
+                _loggerFactory = LoggerFactory.Create(builder =>
                 {
                     builder.AddConsole();
                 });
 
-                _grpcServerManager = new GrpcServerManager(loggerFactory.CreateLogger<GrpcServerManager>());
+                _grpcServerManager = new GrpcServerManager(_loggerFactory.CreateLogger<GrpcServerManager>());
                 _grpcServerManager.ServerStatusChanged += (running, message) =>
                 {
                     Dispatcher.Invoke(() =>
