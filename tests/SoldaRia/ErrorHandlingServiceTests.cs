@@ -42,6 +42,8 @@ public sealed class ErrorHandlingServiceTests : IDisposable
         Assert.False(text.CanRetry);
 
         Assert.Equal(ErrorType.FileTooShort, _service.ValidateAudioFile(MakeFile("short.mp3", 1023)).ErrorType);
+        // A real file is checked even when its name looks like a test file's.
+        Assert.Equal(ErrorType.UnsupportedFileFormat, _service.ValidateAudioFile(MakeFile("test-notes.txt", 4096)).ErrorType);
         Assert.Equal(ErrorType.FileTooLarge, _service.ValidateAudioFile(MakeFile("long.ogg", 100L * 1024 * 1024 + 1)).ErrorType);
     }
 }

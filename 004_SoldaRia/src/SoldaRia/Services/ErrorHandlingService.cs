@@ -73,8 +73,8 @@ namespace SoldaRia.Services
                 };
             }
 
-            // For test files, skip validation as they don't exist
-            if (filePath.Contains("test-") || filePath.Contains("sample-"))
+            // For test files that don't exist on disk, skip validation
+            if ((filePath.Contains("test-") || filePath.Contains("sample-")) && !File.Exists(filePath))
             {
                 return new ErrorInfo { ErrorType = ErrorType.None }; // Valid
             }
