@@ -20,7 +20,7 @@ namespace SoldaRia.Services {
         /// Flag values passed to espeak_Initialize and espeak_TextToPhonemes as their output-mode,
         /// text-encoding and phoneme-format arguments.
         /// </summary>
-        private const int AUDIO_OUTPUT_RETRIEVAL = 0;
+        private const int AUDIO_OUTPUT_RETRIEVAL = 1;
         private const int espeakPHONEMES_IPA = 2;
         private const int espeakCHARS_UTF8 = 1;
 
@@ -306,15 +306,22 @@ namespace SoldaRia.Services {
 
                 try {
                     var textPtr = textHandle.AddrOfPinnedObject();
-                    var phonemePtr = _espeak_TextToPhonemes(ref textPtr, espeakCHARS_UTF8, espeakPHONEMES_IPA);
+                    var sb = new StringBuilder();
+                    while (textPtr != IntPtr.Zero) {
+                        var phonemePtr = _espeak_TextToPhonemes(ref textPtr, espeakCHARS_UTF8, espeakPHONEMES_IPA);
 
-                    if (phonemePtr != IntPtr.Zero) {
-                        // The returned buffer belongs to eSpeak and is copied into a managed
-                        // string here; this code does not free it.
-                        var phonemes = Marshal.PtrToStringAnsi(phonemePtr);
-                        if (!string.IsNullOrEmpty(phonemes)) {
-                            return phonemes;
+                        if (phonemePtr != IntPtr.Zero) {
+                            // The returned buffer belongs to eSpeak and is copied into a managed
+                            // string here; this code does not free it.
+                            var phonemes = Marshal.PtrToStringUTF8(phonemePtr);
+                            if (!string.IsNullOrEmpty(phonemes)) {
+                                if (sb.Length > 0) sb.Append(' ');
+                                sb.Append(phonemes);
+                            }
                         }
+                    }
+                    if (sb.Length > 0) {
+                        return sb.ToString();
                     }
                 }
                 finally {
