@@ -19,6 +19,8 @@ namespace SoldaRia.Services
         private SoldaRia.Services.gRPC.WhisperGrpcServerService? _whisperService;
         private SoldaRia.Services.gRPC.TextToSpeechGrpcServerService? _tts_service;
 
+        private ILoggerFactory? _loggerFactory;
+
         private bool _disposed;
         private readonly object _serverLock = new object();
 
@@ -61,6 +63,7 @@ namespace SoldaRia.Services
                 {
                     try { _whisperService?.Dispose(); } catch { }
                     try { _tts_service?.Dispose(); } catch { }
+                    try { _loggerFactory?.Dispose(); } catch { }
 
                     _disposed = true;
                 }
@@ -96,7 +99,7 @@ namespace SoldaRia.Services
             {
                 _logger.LogInformation("Starting gRPC server on port {Port}...", ServerPort);
 
-                var loggerFactory = LoggerFactory.Create(builder => { builder.AddConsole(); });
+                var loggerFactory = _loggerFactory ??= LoggerFactory.Create(builder => { builder.AddConsole(); });
                 var whisperLogger = loggerFactory.CreateLogger<SoldaRia.Services.gRPC.WhisperGrpcServerService>();
                 _whisperService = new SoldaRia.Services.gRPC.WhisperGrpcServerService(whisperLogger);
 
@@ -120,6 +123,16 @@ namespace SoldaRia.Services
             }
             catch (Exception ex)
             {
+                try { _whisperService?.Dispose(); } catch { }
+                _whisperService = null;
+                try { _tts_service?.Dispose(); } catch { }
+                _tts_service = null;
+                if (_server != null)
+                {
+                    try { await _server.KillAsync(); } catch { }
+                    _server = null;
+                }
+
                 lock (_serverLock) { IsServerRunning = false; }
 
                 _logger.LogError(ex, "Failed to start gRPC server");
