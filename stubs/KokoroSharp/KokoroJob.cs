@@ -7,7 +7,8 @@ public enum KokoroJobState
 {
     Pending,
     Running,
-    Completed
+    Completed,
+    Canceled
 }
 
 public sealed class KokoroJob
@@ -37,8 +38,15 @@ public sealed class KokoroJob
         return new KokoroJob(tokens, voice, speed, onComplete);
     }
 
+    public void Cancel() => State = KokoroJobState.Canceled;
+
     internal void Run()
     {
+        if (State == KokoroJobState.Canceled)
+        {
+            return;
+        }
+
         State = KokoroJobState.Running;
         var perToken = (int)(SampleRate * TokenSeconds / _speed);
         var samples = new float[_tokens.Length * perToken];

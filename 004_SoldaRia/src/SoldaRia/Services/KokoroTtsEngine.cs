@@ -113,6 +113,7 @@ namespace SoldaRia.Services {
                         CancellationToken.None).GetAwaiter().GetResult();
 
                     // The load returns a tuple whose first item is the ready model.
+                    _tts?.Dispose();
                     _tts = loadResult.Item1;
 
                     // Load voices from directory if it exists
@@ -241,8 +242,10 @@ namespace SoldaRia.Services {
 
                 // A job that is still running, or that ended in any state other than Completed, is
                 // reported as a timeout.
-                if (job.State != KokoroJobState.Completed)
+                if (job.State != KokoroJobState.Completed) {
+                    job.Cancel();
                     throw new TimeoutException("Kokoro synthesis timed out or failed");
+                }
 
                 return combinedAudio.ToArray();
             }

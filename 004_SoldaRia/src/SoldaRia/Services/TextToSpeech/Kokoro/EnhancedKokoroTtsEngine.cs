@@ -188,7 +188,10 @@ namespace SoldaRia.Services.TextToSpeech.Kokoro
             while (job.State != KokoroJobState.Completed)
             {
                 if (DateTime.UtcNow > deadline)
+                {
+                    job.Cancel();
                     throw new TimeoutException("Kokoro synthesis timed out");
+                }
                 await Task.Delay(10, cancellationToken);
             }
 
