@@ -504,7 +504,7 @@ public class SpeechToTextService : IDisposable
     /// </summary>
     private async Task ProcessWithLocalModeAsync(string audioFilePath)
     {
-        if (audioFilePath.Contains("test-") || audioFilePath.Contains("sample-"))
+        if (!File.Exists(audioFilePath) && (audioFilePath.Contains("test-") || audioFilePath.Contains("sample-")))
         {
             await SimulateProcessingAsync(audioFilePath);
             return;
@@ -661,8 +661,8 @@ public class SpeechToTextService : IDisposable
         // If translation is requested, use translation language parameters
         if (TranslateToEnglish)
         {
-            // Whisper's translation capabilities require specific language setting
-            builder = builder.WithLanguage("en"); // Force English output regardless of input language
+            // Whisper's translation mode keeps input language detection and produces English text
+            builder = builder.WithTranslate(); // Force English output regardless of input language
         }
 
         _whisperProcessor = builder.Build();
@@ -785,7 +785,7 @@ public class SpeechToTextService : IDisposable
                 detectedLanguage = segmentResult.DetectedLanguage;
                 var whisperTokens = segmentResult.Tokens;
 
-                if (segmentResult.IsBlankAudio)
+                if (segmentResult.IsBlankAudio && whisperTokens.Count == 0)
                 {
                     _logger?.LogInformation("Skipping segment {Index}: Whisper output is [BLANK_AUDIO]", currentSegmentIndex);
                     currentSegmentIndex++;
@@ -932,6 +932,10 @@ public class SpeechToTextService : IDisposable
 
                 currentSegmentIndex++;
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error processing segment");
@@ -942,7 +946,7 @@ public class SpeechToTextService : IDisposable
                     StatusText = Localization.UiText.Get("Status_FailedRefineWordTimings", "Failed to refine word timings with waveform"),
                     HasError = true,
                     IsComplete = false,
-                    TranscribedText = transcribedText.ToString(),
+                    TranscribedText = string.Join(" ", _receivedWords.Select(w => w.Word)),
                     DetectedLanguage = detectedLanguage,
                     CanTranslate = false
                 });
@@ -1106,6 +1110,8 @@ public class SpeechToTextService : IDisposable
                     language,
                     _wav2vec2ModelPath!
                 );
+                _vocabDictPath = Path.Combine(_wav2vec2ModelPath!, "vocab.json");
+                _wav2vec2ModelPath = Path.Combine(_wav2vec2ModelPath!, "model-int8.onnx");
             }
             else
             {
@@ -1234,6 +1240,11 @@ public class SpeechToTextService : IDisposable
                     CanTranslate = true // Always true for gRPC processing
                 });
             }
+        }
+        catch (Exception) when (_cancellationTokenSource.IsCancellationRequested)
+        {
+            // The client ends a cancelled call with an RpcException; it is handed on as a cancel.
+            throw new OperationCanceledException(_cancellationTokenSource.Token);
         }
         catch (Exception ex)
         {
