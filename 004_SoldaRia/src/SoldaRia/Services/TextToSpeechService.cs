@@ -138,6 +138,13 @@ namespace SoldaRia.Services
                     IsComplete = false
                 });
 
+                if (_kokoroEngine != null)
+                {
+                    _kokoroEngine.DownloadProgressChanged -= OnModelDownloadProgress;
+                    _kokoroEngine.DownloadCompleted -= OnModelDownloadCompleted;
+                    _kokoroEngine.Dispose();
+                }
+
                 _kokoroEngine = new EnhancedKokoroTtsEngine();
 
                 // Subscribe to download progress events
@@ -505,9 +512,10 @@ namespace SoldaRia.Services
             }
 
             // Link external cancellation token
+            CancellationTokenRegistration externalRegistration = default;
             if (externalCancellationToken.CanBeCanceled)
             {
-                externalCancellationToken.Register(() => _cancellationTokenSource.Cancel());
+                externalRegistration = externalCancellationToken.Register(() => _cancellationTokenSource.Cancel());
             }
 
             try
@@ -564,6 +572,10 @@ namespace SoldaRia.Services
                 });
                 throw;
             }
+            finally
+            {
+                externalRegistration.Dispose();
+            }
         }
 
         /// <summary>
@@ -580,7 +592,7 @@ namespace SoldaRia.Services
                 {
                     await InitializeKokoroAsync(cancellationToken);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     throw new InvalidOperationException($"Kokoro TTS engine could not be initialized: {ex.Message}", ex);
                 }
@@ -606,7 +618,7 @@ namespace SoldaRia.Services
             });
 
             // Step 1: Tokenize and segment text using official KokoroSharp API
-            var tokenizedSegments = await _kokoroEngine.TokenizeTextForVoiceAsync(text, SelectedVoiceId, default);
+            var tokenizedSegments = await _kokoroEngine.TokenizeTextForVoiceAsync(text, SelectedVoiceId, cancellationToken);
 
             UpdateStatus(new ProcessingStatus
             {
