@@ -129,7 +129,8 @@ public class ConfigGrpcServerService
 						"largev1" or "large-v1" => GgmlType.LargeV1,
 						"largev2" or "large-v2" => GgmlType.LargeV2,
 						"largev3" or "large-v3" => GgmlType.LargeV3,
-						_ => GgmlType.Tiny
+						"largev3turbo" or "large-v3-turbo" => GgmlType.LargeV3Turbo,
+						_ => throw new ArgumentException($"Invalid whisper model: {value}")
 					};
 					_sttService.SetModelType(modelType);
 					break;
@@ -148,7 +149,7 @@ public class ConfigGrpcServerService
 						"local" => SoldaRia.Models.ProcessingMode.Local,
 						"grpc" => SoldaRia.Models.ProcessingMode.Grpc,
 						"demo" => SoldaRia.Models.ProcessingMode.Demo,
-						_ => SoldaRia.Models.ProcessingMode.Local
+						_ => throw new ArgumentException($"Invalid processing mode: {value}")
 					};
 					_sttService.SetProcessingMode(processingMode);
 					break;
