@@ -61,6 +61,8 @@ public class WhisperServerTests : IClassFixture<SpeechFixture>
     public async Task GrpcModeHandsOnTheServersWordsAndLanguage()
     {
         await using var server = await StartServerAsync();
+        // The client reads the server's word times alike under a culture that writes a decimal comma.
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
         using var service = new SpeechToTextService(NullLogger<SpeechToTextService>.Instance)
         {
             GrpcServerAddress = server.Address

@@ -1226,7 +1226,7 @@ public class SpeechToTextService : IDisposable
 
             // Final status is updated via events, but ensure we have the complete text
             var finalRecognizedText = string.Join(" ", _receivedWords.Select(w => w.Word));
-            if (!string.IsNullOrEmpty(finalRecognizedText))
+            if (!string.IsNullOrEmpty(finalRecognizedText) && !CurrentStatus.HasError)
             {
                 UpdateStatus(new ProcessingStatus
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,6 +22,7 @@ public class RealSpeechToTextGrpcClient : IDisposable
 	private GrpcChannel? _channel;
 	private Whisper.AudioStream.AudioStreamClient? _client;
 	private bool _disposed = false;
+	private string? _serverError;
 
 	public string ServerAddress { get; set; } = "http://localhost:5001";
 
@@ -58,9 +60,11 @@ public class RealSpeechToTextGrpcClient : IDisposable
 		{
 			_logger.LogInformation("Connecting to gRPC server at {ServerAddress}", ServerAddress);
 
+			_channel?.Dispose();
 			_channel = GrpcChannel.ForAddress(ServerAddress, new GrpcChannelOptions
 			{
-				HttpHandler = new HttpClientHandler()
+				HttpHandler = new HttpClientHandler(),
+				DisposeHttpClient = true
 			});
 
 			_client = new Whisper.AudioStream.AudioStreamClient(_channel);
@@ -104,6 +108,7 @@ public class RealSpeechToTextGrpcClient : IDisposable
 			_logger.LogInformation("Starting audio streaming for file: {FilePath}", audioFilePath);
 
 			DetectedLanguage = null; // reset per file
+			_serverError = null;
 			StatusChanged?.Invoke(new ProcessingStatus
 			{
 				FileName = Path.GetFileName(audioFilePath),
@@ -129,7 +134,8 @@ public class RealSpeechToTextGrpcClient : IDisposable
 				FileName = Path.GetFileName(audioFilePath),
 				StatusText = SoldaRia.Localization.UiText.Get("Status_TranscriptionCompleted", "Transcription completed"),
 				ProgressPercentage = 100,
-				HasError = false,
+				HasError = _serverError != null,
+				ErrorMessage = _serverError,
 				IsComplete = true
 			});
 
@@ -232,6 +238,7 @@ public class RealSpeechToTextGrpcClient : IDisposable
 						case "[_CRITICAL_ERROR_]":
 						case "[_PROCESSING_ERROR_]":
 							_logger.LogError("Server reported processing error ({ErrorType}): {Details}", errorType, details);
+							_serverError = $"{errorType} {details}";
 							continue;
 
 						case "[_CANCELLED_]":
@@ -266,8 +273,8 @@ public class RealSpeechToTextGrpcClient : IDisposable
 				var wordResult = new WordResult
 				{
 					Word = response.Word,
-					StartTime = double.TryParse(response.StartTime, out var start) ? start : 0,
-					EndTime = double.TryParse(response.EndTime, out var end) ? end : 0
+					StartTime = double.TryParse(response.StartTime.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var start) ? start : 0,
+					EndTime = double.TryParse(response.EndTime.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var end) ? end : 0
 				};
 
 				_logger.LogInformation("Received word: '{Word}' ({StartTime:F3}s-{EndTime:F3}s)",
