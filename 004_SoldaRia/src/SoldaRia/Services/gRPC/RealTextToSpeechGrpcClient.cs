@@ -113,7 +113,7 @@ public class RealTextToSpeechGrpcClient : IDisposable
 	{
 		try { _channel?.Dispose(); } catch { }
 		var handler = new HttpClientHandler();
-		_channel = GrpcChannel.ForAddress(address, new GrpcChannelOptions { HttpHandler = handler });
+		_channel = GrpcChannel.ForAddress(address, new GrpcChannelOptions { HttpHandler = handler, DisposeHttpClient = true });
 		_client = new TTS.TextToSpeech.TextToSpeechClient(_channel);
 		_logger.LogInformation("Created gRPC channel for {Address}", address);
 	}
