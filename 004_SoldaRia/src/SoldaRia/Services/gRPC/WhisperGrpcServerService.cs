@@ -21,7 +21,7 @@ using Whisper.net.LibraryLoader;
 
 namespace SoldaRia.Services.gRPC;
 
-public class WhisperGrpcServerService : AudioStream.AudioStreamBase
+public class WhisperGrpcServerService : AudioStream.AudioStreamBase, IDisposable
 {
     private readonly ILogger<WhisperGrpcServerService> _logger;
     private readonly string _modelsDirectory;
@@ -371,6 +371,7 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
     bool? wordAlignment,
     CancellationToken cancellationToken)
     {
+        string processedAudioPath = "";
         try
         {
             if (_whisperProcessor == null)
@@ -411,7 +412,7 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
             }
 
             List<VadSpeechSegment> speechSegments;
-            string processedAudioPath = "";
+            processedAudioPath = "";
             float[] fullAudioSamples = Array.Empty<float>();
 
             try
@@ -478,7 +479,7 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
             foreach (var segment in speechSegments)
             {
                 processedSegments++;
-                int segmentProgress = 30 + (int)((double)processedSegments / totalSegments * 60);
+                int segmentProgress = 30 + (int)((double)(processedSegments - 1) / totalSegments * 60);
                 await SendProgressUpdate(responseStream, segmentProgress,
                     $"Processing segment {processedSegments}/{totalSegments}");
 
@@ -531,7 +532,7 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
                     var isBlankAudio = processed.IsBlankAudio;
                     whisperTokens.AddRange(processed.Tokens);
 
-                    if (isBlankAudio)
+                    if (isBlankAudio && whisperTokens.Count == 0)
                     {
                         _logger.LogInformation(
                             "Skipping segment {Index}: Whisper output is [BLANK_AUDIO]", processedSegments);
@@ -700,7 +701,7 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
                         $"Segment {processedSegments} failed: {ex.Message}");
                 }
 
-                int totalProgress = (int)((float)processedSegments / totalSegments * 100);
+                int totalProgress = 30 + (int)((float)processedSegments / totalSegments * 60);
                 await SendProgressUpdate(responseStream, totalProgress,
                     $"Processed {processedSegments}/{totalSegments} segments");
             }
@@ -737,6 +738,10 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
         {
             _logger.LogError(ex, "Unexpected error during full pipeline processing");
             await SendErrorResponse(responseStream, "[_PROCESSING_ERROR_]", ex.Message);
+        }
+        finally
+        {
+            SafeDeleteFile(processedAudioPath);
         }
     }
 
@@ -805,8 +810,8 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
     /// </summary>
     private async Task<string> EnsureCorrectAudioFormat(MemoryStream audioStream)
     {
-        string tempInputFile = Path.GetTempFileName() + ".wav";
-        string tempOutputFile = Path.GetTempFileName() + ".wav";
+        string tempInputFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
+        string tempOutputFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
         bool inputFileCreated = false;
         bool conversionNeeded = false;
 
@@ -980,7 +985,6 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
                 resolution.WasAdjusted);
 
             _whisperProcessor.ChangeLanguage(resolution.Language);
-            _whisperProcessorLanguage = resolution.Language;
             language = resolution.Language;
         }
         
@@ -1022,7 +1026,8 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase
         else if (Wav2Vec2Languages.IsLanguageSupported(language))
         {
             Wav2Vec2Languages.DownloadLanguage(language, _wav2vec2ModelPath);
-
+            _vocabDictPath = Path.Combine(_wav2vec2ModelPath, "vocab.json");
+            _wav2vec2ModelPath = Path.Combine(_wav2vec2ModelPath, "model-int8.onnx");
         }
         else
         {
