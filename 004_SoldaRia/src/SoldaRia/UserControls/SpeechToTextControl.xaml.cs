@@ -205,7 +205,7 @@ namespace SoldaRia.UserControls
                 }
 
                 // Create output file path
-                var outputFilePath = _currentFilePath.Replace(".wav", "_with_Markers.wav");
+                var outputFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_currentFilePath) ?? string.Empty, System.IO.Path.GetFileNameWithoutExtension(_currentFilePath) + "_with_Markers.wav");
 
                 // Add markers to the WAV file
                 var success = AudioWaveWithMarkers.AddMarkersToWaveWithOutput(_currentFilePath, outputFilePath, waveMarkers);
