@@ -132,6 +132,12 @@ namespace SoldaRia.UserControls
         /// Flag to prevent recursion when updating slider from timer
         /// </summary>
         private bool _isUpdatingSlider = false;
+
+        /// <summary>
+        /// End handler and path of the temporary preview file being played, if any
+        /// </summary>
+        private EventHandler? _tempFileEndedHandler;
+        private string? _tempPreviewFile;
         
         /// <summary>
         /// Cache of voice brushes by voice id
@@ -182,8 +188,9 @@ namespace SoldaRia.UserControls
             // Set up event handlers
             this.Loaded += OnControlLoaded;
             // On unload, OnControlUnloaded stops the timers, closes the player and disposes the
-            // service and the ElevenLabs container.
+            // ElevenLabs container; the service is disposed when the dispatcher shuts down.
             this.Unloaded += OnControlUnloaded;
+            this.Dispatcher.ShutdownStarted += (s, e) => _textToSpeechService.Dispose();
             
             // Initialize error UI elements
             if (FindName("ErrorPanel") is Border errorPanel)
@@ -292,9 +299,9 @@ namespace SoldaRia.UserControls
         /// </summary>
         public void SetCountry(string country)
         {
-            // Tests each item in list order and selects the first one whose Tag equals the value,
-            // ignoring case, or whose displayed text contains it. For example, "United" selects
-            // United States before United Kingdom. Offline Tags are English country names and
+            // Selects the item whose Tag equals the value, ignoring case, or else the first one in
+            // list order whose displayed text contains it. For example, "United" selects United
+            // States before United Kingdom. Offline Tags are English country names and
             // online Tags are language codes. A new selection runs OnVoiceSelectionChanged, which
             // rebuilds the voice list and saves the choice.
             try
@@ -303,24 +310,8 @@ namespace SoldaRia.UserControls
                 {
                     if (FindName("CountrySelectionComboBox") is ComboBox comboBox)
                     {
-                        // Find the combo box item that matches the country
-                        for (int i = 0; i < comboBox.Items.Count; i++)
-                        {
-                            if (comboBox.Items[i] is ComboBoxItem item)
-                            {
-                                var itemTag = item.Tag?.ToString();
-                                var itemContent = item.Content?.ToString();
-
-                                // Match by country code/tag first, then fall back to the displayed localized name.
-                                if (itemTag?.Equals(country, StringComparison.OrdinalIgnoreCase) == true ||
-                                    itemContent?.IndexOf(country, StringComparison.OrdinalIgnoreCase) >= 0)
-                                {
-                                    comboBox.SelectedIndex = i;
-                                    // Country selected successfully
-                                    break;
-                                }
-                            }
-                        }
+                        // Match by country code/tag first, then fall back to the displayed localized name.
+                        SelectComboBoxItemByTagOrContent(comboBox, country);
                     }
                 });
             }
@@ -924,12 +915,12 @@ namespace SoldaRia.UserControls
         /// </summary>
         private async Task CheckInElevenLabsTokenAsync()
         {
-            // A hidden box means the token came from the credential store or from
-            // SetElevenLabsApiToken, so the held value is used. A visible box means the user typed
-            // one, and that text is trimmed.
-            var apiToken = TextBox_ApiToken.Visibility != Visibility.Visible
+            // A hidden or empty box means the token came from the credential store or from
+            // SetElevenLabsApiToken, so the held value is used. A box with text means the user
+            // typed one, and that text is trimmed.
+            var apiToken = TextBox_ApiToken.Visibility != Visibility.Visible || string.IsNullOrWhiteSpace(TextBox_ApiToken.Text)
                 ? _elevenLabsState.ApiToken
-                : TextBox_ApiToken.Text?.Trim() ?? string.Empty;
+                : TextBox_ApiToken.Text.Trim();
 
             // An empty token clears the authenticated flag and asks for input without any network
             // call.
@@ -1110,7 +1101,6 @@ namespace SoldaRia.UserControls
             
             // Cleanup resources
             _mediaPlayer?.Close();
-            _textToSpeechService?.Dispose();
             _elevenLabsServiceProvider?.Dispose();
             _elevenLabsServiceProvider = null;
             // The client reference is dropped together with its container, so a later generation
@@ -1503,8 +1493,8 @@ namespace SoldaRia.UserControls
         /// <summary>
         /// Walks the items in order and selects the first one whose Tag equals the value, whose
         /// text equals it or whose text contains it, all ignoring case; a blank value selects
-        /// nothing. Because the three tests are applied to each item in turn, an earlier item
-        /// containing the value wins over a later exact Tag match. It returns true only when it
+        /// nothing. An exact Tag match anywhere in the list is tried first, so it wins over an
+        /// earlier item containing the value. It returns true only when it
         /// selected something, so callers can fall back to index 0.
         /// </summary>
         private static bool SelectComboBoxItemByTagOrContent(ComboBox comboBox, string? value)
@@ -1512,6 +1502,15 @@ namespace SoldaRia.UserControls
             if (string.IsNullOrWhiteSpace(value))
             {
                 return false;
+            }
+
+            foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
+            {
+                if (string.Equals(item.Tag?.ToString(), value, StringComparison.OrdinalIgnoreCase))
+                {
+                    comboBox.SelectedItem = item;
+                    return true;
+                }
             }
 
             foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
@@ -1550,7 +1549,8 @@ namespace SoldaRia.UserControls
             var voiceId = _elevenLabsState.SelectedOnlineVoiceId;
             if (string.IsNullOrWhiteSpace(voiceId) &&
                 FindName("VoiceSelectionComboBox") is ComboBox voiceComboBox &&
-                voiceComboBox.SelectedItem is ComboBoxItem selectedVoice)
+                voiceComboBox.SelectedItem is ComboBoxItem selectedVoice &&
+                _elevenLabsState.CachedOnlineVoices.Any(voice => string.Equals(voice.VoiceId, selectedVoice.Tag?.ToString(), StringComparison.OrdinalIgnoreCase)))
             {
                 voiceId = selectedVoice.Tag?.ToString() ?? string.Empty;
             }
@@ -2089,6 +2089,8 @@ namespace SoldaRia.UserControls
                             }
                         };
                         _mediaPlayer.MediaEnded += tempFileEndedHandler;
+                        _tempFileEndedHandler = tempFileEndedHandler;
+                        _tempPreviewFile = tempFile;
 
                         _mediaPlayer.Open(new Uri(tempFile));
                         _mediaPlayer.Play();
@@ -2111,10 +2113,35 @@ namespace SoldaRia.UserControls
         private void StopAudio()
         {
             // Stops playback and the timer and moves the slider and time label back to zero; the
-            // loaded media stays open.
+            // loaded media stays open unless it is a temporary preview file, which is closed and
+            // deleted.
             _mediaPlayer?.Stop();
+            ReleasePreviewTempFile();
             _positionTimer.Stop();
             UpdatePlaybackPosition(TimeSpan.Zero);
+        }
+
+        /// <summary>
+        /// Detaches the temporary preview end handler and deletes its file, if any
+        /// </summary>
+        private void ReleasePreviewTempFile()
+        {
+            if (_tempFileEndedHandler != null)
+            {
+                _mediaPlayer.MediaEnded -= _tempFileEndedHandler;
+                _tempFileEndedHandler = null;
+            }
+
+            if (_tempPreviewFile != null)
+            {
+                var file = _tempPreviewFile;
+                _tempPreviewFile = null;
+                _mediaPlayer.Close();
+                _ = Task.Run(() =>
+                {
+                    try { File.Delete(file); } catch { }
+                });
+            }
         }
         
         /// <summary>
@@ -2357,6 +2384,10 @@ namespace SoldaRia.UserControls
             {
                 CurrentState = TextToSpeechState.Error;
                 ShowError(Loc("UnexpectedErrorTitle"), Loc("UnexpectedErrorMessage", ex.Message), ErrorSeverity.Error);
+            }
+            finally
+            {
+                UpdateUI();
             }
         }
         
