@@ -88,7 +88,9 @@ public static class HuggingFaceDownloader
                 ex);
         }
 
-        string fileName = GetWhisperModelFileName(modelType);
+        string fileName = quantization == QuantizationType.NoQuantization
+            ? GetWhisperModelFileName(modelType)
+            : $"{GetWhisperModelName(modelType)}-{quantization}.bin";
         string finalPath = Path.Combine(targetFolder, fileName);
         string downloadPath = finalPath + ".download";
 
@@ -161,7 +163,7 @@ public static class HuggingFaceDownloader
         catch (OperationCanceledException)
         {
             // The staged file is left in place on cancellation; progress is reset.
-            await progressThrottler.ReportAsync(0, waitForCompletion: false);
+            await progressThrottler.ReportAsync(0, waitForCompletion: true);
             throw;
         }
         catch
