@@ -94,8 +94,13 @@ namespace SoldaRia.Utilities
             
             // Get appropriate icon for state
             string iconFile = GetIconForState(state);
+            Icon? oldIcon = _notifyIcon.Icon;
             Icon icon = LoadIcon(iconFile);
             _notifyIcon.Icon = icon;
+            if (oldIcon != null && !ReferenceEquals(oldIcon, icon) && !ReferenceEquals(oldIcon, SystemIcons.Application))
+            {
+                oldIcon.Dispose();
+            }
 
             // Update tooltip with file info and optional detailed status
             UpdateTooltip(fileName ?? UiText.Get("TrayStatusReady", "Ready"), statusText ?? GetDefaultStatusForState(state));
