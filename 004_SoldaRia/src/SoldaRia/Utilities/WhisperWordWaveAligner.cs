@@ -441,12 +441,13 @@ namespace SoldaRia.Utilities
 
         public static void LinearTimeMapping(List<WordResult> receivedWords, VadSharp.VadSpeechSegment segment)
         {
-            double speedMultiplier = (segment.EndSecond - segment.StartSecond).Value / (receivedWords[receivedWords.Count-1].EndTime - receivedWords[0].StartTime);
+            double firstStart = receivedWords[0].StartTime;
+            double speedMultiplier = (segment.EndSecond - segment.StartSecond).Value / (receivedWords[receivedWords.Count-1].EndTime - firstStart);
 
             for (int i = 0; i < receivedWords.Count; i++)
             {
-                receivedWords[i].StartTime = segment.StartSecond.Value + (receivedWords[i].StartTime * speedMultiplier);
-                receivedWords[i].EndTime = segment.StartSecond.Value + (receivedWords[i].EndTime * speedMultiplier);
+                receivedWords[i].StartTime = segment.StartSecond.Value + ((receivedWords[i].StartTime - firstStart) * speedMultiplier);
+                receivedWords[i].EndTime = segment.StartSecond.Value + ((receivedWords[i].EndTime - firstStart) * speedMultiplier);
             }
         }
     }
