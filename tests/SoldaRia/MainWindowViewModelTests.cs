@@ -34,6 +34,10 @@ public class MainWindowViewModelTests
             var srt = viewModel.GenerateSrtFromWords(viewModel.RealtimeWords.ToList(), speech.CurrentStatus.TranscribedText);
             var cues = srt.Split('\n').Select(line => line.TrimEnd('\r')).Where(line => line.Length > 0 && !char.IsDigit(line[0])).ToList();
             Assert.Equal(new[] { "Hello world this is a demo", "transcription from gRPC server" }, cues);
+
+            // A symbol that opens a cue, such as a dialogue dash, is kept.
+            var dashed = new List<WordResult> { new() { Word = "-", EndTime = 0.2 }, new() { Word = "Hi", StartTime = 0.2, EndTime = 0.5 } };
+            Assert.Contains("- Hi", viewModel.GenerateSrtFromWords(dashed, "- Hi"));
         }
         finally
         {

@@ -284,25 +284,27 @@ namespace SoldaRia.ViewModels
                 throw new InvalidOperationException(UiText.Get("NoAudioFileForTranslationMessage", "No audio file available for translation"));
             }
             
+            bool originalTranslateToEnglish = SpeechService.TranslateToEnglish;
             try
             {
                 _logger?.LogInformation("Starting translation for file: {FilePath}", _currentAudioFilePath);
                 
                 // Set translation mode in speech service
-                bool originalTranslateToEnglish = SpeechService.TranslateToEnglish;
                 SpeechService.TranslateToEnglish = true;
                 
                 SetApplicationState(ApplicationState.Translating);
                 
                 await SpeechService.StartProcessingAsync(_currentAudioFilePath);
-                
-                // Restore original translation setting
-                SpeechService.TranslateToEnglish = originalTranslateToEnglish;
             }
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error during translation");
                 _stateService.HandleError(ex, UiText.Get("ErrorContext_StartingTranslation", "Starting translation"), _currentAudioFilePath);
+            }
+            finally
+            {
+                // Restore original translation setting
+                SpeechService.TranslateToEnglish = originalTranslateToEnglish;
             }
         }
         
@@ -553,7 +555,7 @@ namespace SoldaRia.ViewModels
                 
                 // Isolated symbol checks (like a dialogue dash "-")
                 string trimmedWord = word.Trim();
-                if (trimmedWord.Length > 0 && trimmedWord.All(c => char.IsPunctuation(c) || char.IsSymbol(c)))
+                if (buffer.Count > 0 && trimmedWord.Length > 0 && trimmedWord.All(c => char.IsPunctuation(c) || char.IsSymbol(c)))
                 {
                     // Append an isolated symbol to the current segment
                     if (buffer.Count > 0)
