@@ -832,6 +832,7 @@ public static class Wav2Vec2Processor
         int timeSteps = logits.GetLength(1);
         int vocabSize = logits.GetLength(2);
         var sb = new StringBuilder();
+        int prevToken = -1;
 
         for (int t = 0; t < timeSteps; t++)
         {
@@ -846,6 +847,10 @@ public static class Wav2Vec2Processor
                     bestToken = v;
                 }
             }
+
+            if (bestToken == prevToken)
+                continue;
+            prevToken = bestToken;
 
             if (vocabulary.TryGetValue(bestToken, out string token))
             {
