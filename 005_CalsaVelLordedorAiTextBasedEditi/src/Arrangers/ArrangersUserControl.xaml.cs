@@ -87,6 +87,8 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
     public void Dispose()
     {
       RemoveEventHandler();
+      eventTimeChangedTimer?.Dispose();
+      cursorPositionTimer?.Dispose();
     }
 
     public ArrangersUserControl()
@@ -159,7 +161,8 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
     }
 
     /// <summary>
-    /// Must unsubscribe the same handlers AddEventHandler added; Dispose calls only this method.
+    /// Must unsubscribe the same handlers AddEventHandler added; Dispose calls it before it
+    /// disposes the timers.
     /// </summary>
     public void RemoveEventHandler()
     {
@@ -198,7 +201,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
           {
             // While any script item is being analyzed, the refresh is dropped. Because the timer
             // is one-shot, it runs again only when the next host event rearms it.
-            if (ctl.ScriptEventList.Any(item => item.AnalyzationState == ScriptEvent.Analyzation.Analyzing))
+            if (ctl.Dispatcher.Invoke(() => ctl.ScriptEventList.Any(item => item.AnalyzationState == ScriptEvent.Analyzation.Analyzing)))
             {
               // skip update if analysis is running to avoid flickering
               return;
@@ -260,6 +263,8 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
       ScriptEvent.ClearWordListCache();
       // Fresh disarmed timers replace the old ones, so a due time set before the close does not
       // fire afterwards.
+      eventTimeChangedTimer?.Dispose();
+      cursorPositionTimer?.Dispose();
       eventTimeChangedTimer = new System.Threading.Timer(TrackEventTimeChangedCallback, null, Timeout.Infinite, Timeout.Infinite);
       cursorPositionTimer = new System.Threading.Timer(CursorPositionChangedCallback, null, Timeout.Infinite, Timeout.Infinite);
     }
