@@ -536,6 +536,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
             // is still null, the analysis goes ahead and the media type falls back to TrackEvent
             // in GetEventType.
             var contentPresenter = await GetContentPresenterForItem(scriptEvent);
+            _progressBar = null;
 
             if (contentPresenter != null)
             {
@@ -746,6 +747,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
             // create audio PCM file
             if (!CreateTemporalAudioFile(scriptEvent.EventID, temporaryAudioFilePath, scriptEvent.CurrentEventType))
             {
+                RemoveTemporalAudioFile(temporaryAudioFilePath);
                 return false;
             }
 
@@ -753,6 +755,7 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
 
             if (!await AnalyzeAudioFileAsync(scriptEvent, temporaryAudioFilePath, duration))
             {
+                RemoveTemporalAudioFile(temporaryAudioFilePath);
                 return false;
             }
 
@@ -1195,10 +1198,10 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
                 }
 
                 // Check to ensure the file was created
-                if (!File.Exists(temporaryAudioFilePath))
+                if (!File.Exists(temporaryAudioFilePath) || new FileInfo(temporaryAudioFilePath).Length == 0)
                 {
-                    // A missing file means neither the render nor the extraction produced any
-                    // output.
+                    // A missing or empty file means neither the render nor the extraction produced
+                    // any output.
                     _logger.Error("Failed to create PCM file at " + temporaryAudioFilePath);
                     // Restore cursor state
                     this.Cursor = currentCursor;
@@ -1490,6 +1493,15 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
                                 {
                                     // Scale the progress from 50-100% range (first 50% is upload)
                                     AnalyzingProgressValue = 50 + (progress / 2.0);
+
+                                    if (_progressBar != null)
+                                    {
+                                        double barValue = AnalyzingProgressValue;
+                                        Application.Current.Dispatcher.Invoke(() =>
+                                        {
+                                            _progressBar.Value = barValue;
+                                        });
+                                    }
 
                                     // Update description - remove any trailing underscores
                                     AnalyzingLabel = parts[2].Trim('_');
