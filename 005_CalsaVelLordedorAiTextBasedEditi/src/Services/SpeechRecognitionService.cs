@@ -79,6 +79,11 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Services
         {
             try
             {
+                if (_channel != null)
+                {
+                    await _channel.ShutdownAsync();
+                }
+
                 _channel = new Channel(_serverHost, _serverPort, ChannelCredentials.Insecure);
 
                 // Wait for channel to connect with timeout
@@ -149,8 +154,10 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Services
 
                 // Linked to the caller's token, so either that token or CancelRecognition stops
                 // the send loop.
+                _recognitionCts?.Dispose();
                 _recognitionCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
+                _streamingCall?.Dispose();
                 _streamingCall = _client.StreamAudio();
                 SessionStarted?.Invoke();
                 // The whole file, WAV header included, is read into memory and sent unchanged. An
