@@ -48,8 +48,8 @@ namespace CalsaVel.Lordedor.RenderDialog
         public double DiskSpace => RenderSettings == null ? 0 : RenderSettings.DiskSpace;
 
         /// <summary>
-        /// Like DiskSpace, this reads 0 until a controller is injected; the bound label only
-        /// updates when FileSize is re-raised from the settings' own change event.
+        /// Like DiskSpace, this reads 0 until a controller is injected, and both are raised again
+        /// when it is.
         /// </summary>
         public double FileSize => RenderSettings == null ? 0 : RenderSettings.FileSize;
 
@@ -161,6 +161,7 @@ namespace CalsaVel.Lordedor.RenderDialog
                 RefreshTemplate();
                 AddRecentDirectory(RenderSettings.TargetDirectory);
                 NotifyPropertyChanged("DiskSpace");
+                NotifyPropertyChanged("FileSize");
             }
         }
 
