@@ -44,6 +44,7 @@ namespace CalsaVel.Lordedor.RenderDialog {
                     break;
                 case nameof(TargetDirectory):
                     NotifyPropertyChanged(nameof(DiskSpace));
+                    NotifyPropertyChanged(nameof(ResultingFilePath));
                     break;
                 case nameof(TargetFileName):
                     NotifyPropertyChanged(nameof(ResultingFileName));

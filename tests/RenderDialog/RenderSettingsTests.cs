@@ -69,8 +69,10 @@ public sealed class RenderSettingsTests : System.IDisposable
 
         settings.TargetFileName = "";
         Assert.Equal("/renders\\My Film.mp4", settings.ResultingFilePath);
+        changes.Clear();
         settings.TargetDirectory = null;
         Assert.Equal("\\My Film.mp4", settings.ResultingFilePath);
+        Assert.Contains(nameof(RenderSettings.ResultingFilePath), changes);
     }
 
     [Fact]
