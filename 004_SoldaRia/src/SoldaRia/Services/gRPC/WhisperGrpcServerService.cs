@@ -943,7 +943,7 @@ public class WhisperGrpcServerService : AudioStream.AudioStreamBase, IDisposable
                 "Whisper GPU inference failed on segment {Index}. Reinitializing on CPU and retrying once.",
                 segmentIndex);
 
-            await SendProgressUpdate(responseStream, SpeechPadMs, "GPU inference failed; retrying segment on CPU");
+            await SendProgressUpdate(responseStream, 30, "GPU inference failed; retrying segment on CPU");
             await InitializeWhisperAsync(
                 _whisperProcessorLanguage,
                 _whisperModelType.ToString(),
