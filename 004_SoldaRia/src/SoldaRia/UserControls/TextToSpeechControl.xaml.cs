@@ -1491,11 +1491,10 @@ namespace SoldaRia.UserControls
         }
 
         /// <summary>
-        /// Walks the items in order and selects the first one whose Tag equals the value, whose
-        /// text equals it or whose text contains it, all ignoring case; a blank value selects
-        /// nothing. An exact Tag match anywhere in the list is tried first, so it wins over an
-        /// earlier item containing the value. It returns true only when it
-        /// selected something, so callers can fall back to index 0.
+        /// Selects the item whose Tag equals the value, or else the first one in order whose text
+        /// equals it or contains it, all ignoring case; a blank value selects nothing. An exact
+        /// Tag match anywhere in the list so wins over an earlier item containing the value. It
+        /// returns true only when it selected something, so callers can fall back to index 0.
         /// </summary>
         private static bool SelectComboBoxItemByTagOrContent(ComboBox comboBox, string? value)
         {
@@ -1515,10 +1514,8 @@ namespace SoldaRia.UserControls
 
             foreach (var item in comboBox.Items.OfType<ComboBoxItem>())
             {
-                var tag = item.Tag?.ToString();
                 var content = item.Content?.ToString();
-                if (string.Equals(tag, value, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(content, value, StringComparison.OrdinalIgnoreCase) ||
+                if (string.Equals(content, value, StringComparison.OrdinalIgnoreCase) ||
                     content?.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     comboBox.SelectedItem = item;
