@@ -1,7 +1,7 @@
 /*
  * Hosts the text-to-speech WPF control in a dockable panel. The control receives the host, the
  * connection flag and the service port from the holder. Disposing the panel releases the shared AI
- * service that the holder acquired before creating it.
+ * service when the holder acquired it before creating the panel.
  */
 using System;
 using System.ComponentModel;
@@ -17,11 +17,13 @@ namespace CalsaVel.Lordedor.Ai;
     protected const uint IDW_Text2Speech = 38;
     private readonly IContainer? components = (IContainer?) null;
     private readonly Lordedor _lordedorInstance;
+    private readonly bool _ttsFound;
 
     public TextToSpeechView( Lordedor lordedor, bool ttsFound, int port )
     : base( TextToSpeechHolder._viewName )
     {
       _lordedorInstance = myLordedor = lordedor;
+      _ttsFound = ttsFound;
       try
       {
           // -- Create the text-to-speech control.
@@ -63,8 +65,10 @@ namespace CalsaVel.Lordedor.Ai;
     {
         if (disposing)
         {
-            // Balances the AcquireService call made before this view was created.
-            SoltaVelHelper.ReleaseService(_lordedorInstance);
+            // Balances the AcquireService call made before this view was created; a panel opened
+            // without the service holds no reference to give back.
+            if (_ttsFound)
+                SoltaVelHelper.ReleaseService(_lordedorInstance);
             components?.Dispose();
         }
         base.Dispose( disposing );

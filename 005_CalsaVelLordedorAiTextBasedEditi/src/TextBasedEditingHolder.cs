@@ -63,12 +63,13 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing
             {
                 try
                 {
-                    if (!EnsureTrayAppIsRunning())
+                    bool started = EnsureTrayAppIsRunning();
+                    if (!started)
                     {
                         _lordedor.LogEvent(_viewName + ": speech recognition service not started");
                     }
 
-                    _view = new TextBasedEditingView(_lordedor);
+                    _view = new TextBasedEditingView(_lordedor, started);
                     _lordedor.LoadDockView(_view);
                 }
                 catch (Exception ex)

@@ -1,6 +1,6 @@
 /*
  * Hosts the transcript panel in a dockable view. Disposing the view unhooks the panel from the
- * host's events and releases the SoldaRia service the holder acquired before creating it.
+ * host's events and releases the SoldaRia service when the holder acquired it before creating the view.
  */
 using System;
 using CalsaVel.Lordedor;
@@ -15,11 +15,13 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing
         protected const uint IDW_TextBasedEditing = 39;
         private readonly Lordedor _lordedorInstance;
         private readonly ArrangersUserControl _arrangers;
+        private readonly bool _serviceAcquired;
 
-        public TextBasedEditingView(Lordedor lordedor)
+        public TextBasedEditingView(Lordedor lordedor, bool serviceAcquired)
             : base(TextBasedEditingHolder._viewName)
         {
             _lordedorInstance = lordedor;
+            _serviceAcquired = serviceAcquired;
             _arrangers = new ArrangersUserControl();
             DefaultFloatingSize = new System.Drawing.Size(lordedor.UIScale(800), lordedor.UIScale(560));
             SetWPFChild(_arrangers);
@@ -36,7 +38,8 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing
             if (disposing)
             {
                 _arrangers.Dispose();
-                SoltaVelHelper.ReleaseService(_lordedorInstance);
+                if (_serviceAcquired)
+                    SoltaVelHelper.ReleaseService(_lordedorInstance);
             }
             base.Dispose(disposing);
         }
