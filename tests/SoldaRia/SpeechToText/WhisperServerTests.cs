@@ -80,6 +80,12 @@ public class WhisperServerTests : IClassFixture<SpeechFixture>
         Assert.Equal(string.Join(" ", heard.Select(w => w.Word)), service.CurrentStatus.TranscribedText);
         Assert.NotEqual("auto", service.CurrentStatus.DetectedLanguage);
         AssertRisingWithin(heard.Select(w => (w.StartTime, w.EndTime)).ToList(), SpeechSeconds());
+
+        // The connection test reaches the running server and fails on a port where none listens.
+        using var client = new global::SoldaRia.Services.gRPC.RealSpeechToTextGrpcClient(NullLogger<global::SoldaRia.Services.gRPC.RealSpeechToTextGrpcClient>.Instance) { ServerAddress = server.Address };
+        Assert.True(await client.TestConnectionAsync());
+        client.ServerAddress = $"http://localhost:{TtsServerFixture.FreePort()}";
+        Assert.False(await client.TestConnectionAsync());
     }
 
     [Fact]

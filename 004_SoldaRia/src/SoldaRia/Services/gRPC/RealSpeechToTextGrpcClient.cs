@@ -182,6 +182,11 @@ public class RealSpeechToTextGrpcClient : IDisposable
 		try
 		{
 			await ConnectAsync();
+			// Creating the channel opens no connection, so the server's port is opened here and an
+			// unreachable server fails the test.
+			var address = new Uri(ServerAddress);
+			using var probe = new System.Net.Sockets.TcpClient();
+			await probe.ConnectAsync(address.Host, address.Port);
 			return true;
 		}
 		catch
