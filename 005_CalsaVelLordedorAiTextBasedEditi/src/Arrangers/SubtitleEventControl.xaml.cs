@@ -625,8 +625,9 @@ namespace CalsaVel.Lordedor.Ai.TextBasedEditing.Arrangers
                             writer.Write(subtitles);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        TextBasedEditing.Services.ErrorNotificationService.Instance.LogError("Subtitle export failed", ex, outputPath);
                     }
                 }
             }
